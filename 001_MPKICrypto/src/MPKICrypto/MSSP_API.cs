@@ -28,12 +28,12 @@ namespace MPKICrypto
         /// <summary>
         /// URL for the MSS_Registration service.
         /// </summary>
-        private String urlRegistrationService = "";
+        private String urlRegistrationService = System.Configuration.ConfigurationManager.AppSettings["MSSP_REGISTRATION_URL"];
 
         /// <summary>
         /// URL for the MSS_Signature service.
         /// </summary>
-        private String urlSignatureService = "";
+        private String urlSignatureService = System.Configuration.ConfigurationManager.AppSettings["MSSP_SIGNATURE_URL"];
 
         /// <summary>
         /// Description of the AP_ID

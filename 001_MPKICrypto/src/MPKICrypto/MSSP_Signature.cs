@@ -133,11 +133,12 @@ namespace MPKICrypto
             string result = intValue.ToString();
             string result2 = intValue2.ToString();
 
-            // A single "0" is prepended before taking the last vcLen/2 characters, so the result
-            // is right-aligned; for vcLen 6, 42 gives "042" and 65535 gives "535". A value with
-            // fewer than vcLen/2 - 1 digits gives a negative start index and throws
-            // ArgumentOutOfRangeException.
-            return ("0" + result).Substring((result).Length + 1 - (vcLen / 2)) + ("0" + result2).Substring((result2).Length + 1 - (vcLen / 2));
+            // Each number is padded with zeros on the left before taking the last vcLen/2
+            // characters, so the result is right-aligned; for vcLen 6, 7 gives "007", 42 gives
+            // "042" and 65535 gives "535".
+            result = result.PadLeft(vcLen / 2, '0');
+            result2 = result2.PadLeft(vcLen / 2, '0');
+            return result.Substring(result.Length - (vcLen / 2)) + result2.Substring(result2.Length - (vcLen / 2));
         }
 
         /// <summary>

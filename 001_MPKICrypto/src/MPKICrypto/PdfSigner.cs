@@ -671,9 +671,7 @@ namespace MPKICrypto
                     sap.SetVisibleSignature(new iTextSharp.text.Rectangle(llx, lly, llx + width, lly + height), pageNumber, sap.GetNewSigName());
                     sap.SignatureRenderingMode = sigAppearance;
                     sap.SignDate = System.DateTime.Now;
-                    // A non-empty Reason property yields an empty reason string; the certificate
-                    // text is used only when Reason is empty.
-                    sap.Reason = string.IsNullOrEmpty(strReason) ? string.Format("Ký X.509 {0}", cert.ToString()) : "";
+                    sap.Reason = string.IsNullOrEmpty(strReason) ? string.Format("Ký X.509 {0}", cert.ToString()) : strReason;
                     sap.Location = LicenseContents.Factory;
                     sap.Contact = LicenseContents.SIGNCONTACT;
                     sap.Acro6Layers = true;
@@ -889,7 +887,7 @@ namespace MPKICrypto
                 CertChecker checker = new CertChecker(signerCert, DateTime.Now, true, false, null);
                 checker.OnlineCheckingAllowed = blnAllowOnlineCheckingCert;
                 checker.CheckingViaOcsp = blnAllowCheckingCertViaOCSP;
-                int intRet = checker.Check();
+                int intRet = (int)checker.Check();
                 chain = checker.Chain;
                 // Codes 0 and 7 let signing continue. Any code not listed also falls through and
                 // passes.
@@ -1037,7 +1035,7 @@ namespace MPKICrypto
                     sap.SetVisibleSignature(new iTextSharp.text.Rectangle(intSigPositionX, intSigPositionY, intSigPositionX + intSigWidth, intSigPositionY + intSigHeight), pageNumber, sap.GetNewSigName());
                     sap.SignatureRenderingMode = sigAppearance;
                     sap.SignDate = System.DateTime.Now;
-                     sap.Reason = string.IsNullOrEmpty(strReason) ? string.Format("Ký X.509 {0}", cert.ToString()) : "";
+                     sap.Reason = string.IsNullOrEmpty(strReason) ? string.Format("Ký X.509 {0}", cert.ToString()) : strReason;
                     
                     sap.Location = LicenseContents.Factory;
                     sap.Contact = LicenseContents.SIGNCONTACT;                    
@@ -1178,7 +1176,7 @@ namespace MPKICrypto
         {
             try
             {
-                Authorization.LicenseActive();
+                Authorization.ValidateLicense();
             }
             catch (Exception ex)
             {
@@ -1503,7 +1501,7 @@ namespace MPKICrypto
                     sap.SetVisibleSignature(new iTextSharp.text.Rectangle(intSigPositionX, intSigPositionY, intSigPositionX + intSigWidth, intSigPositionY + intSigHeight), pageNumber, name);
                     sap.SignatureRenderingMode = sigAppearance;
                     sap.SignDate = System.DateTime.Now;
-                    sap.Reason = string.IsNullOrEmpty(strReason) ? string.Format("Ký X.509 {0}", cert.ToString()) : "";                   
+                    sap.Reason = string.IsNullOrEmpty(strReason) ? string.Format("Ký X.509 {0}", cert.ToString()) : strReason;                   
                     sap.Location = LicenseContents.Factory;
                     sap.Contact = LicenseContents.SIGNCONTACT;
                     sap.Acro6Layers = true;
@@ -1561,7 +1559,7 @@ namespace MPKICrypto
                         // The code is computed over the DER DigestInfo (SHA-256 algorithm id plus
                         // the digest of the signed attributes), so the signer can match it against
                         // the request shown on the device.
-                        string vc = ValidationCode.calculate(new Org.BouncyCastle.Asn1.X509.DigestInfo(algID, digest).GetDerEncoded(), 6);
+                        string vc = MSSP_Signature.calculateVC(new Org.BouncyCastle.Asn1.X509.DigestInfo(algID, digest).GetDerEncoded(), 6);
                         vi = new ValidationInfo { ValicationCode = vc, FieldName = name, Digest = fileHash,
                             SecondDigest = buf, FileName = pdfInputPath, TempFileName = pdfOutputPath, SignerCert = signerCert.RawData };
                     }
