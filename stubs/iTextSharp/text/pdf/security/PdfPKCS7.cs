@@ -58,7 +58,18 @@ namespace iTextSharp.text.pdf.security
 
         public X509Certificate SigningCertificate { get { return inner.SigningCertificate; } }
 
-        public DateTime SignDate { get { return inner.SignDate; } }
+        /// <summary>
+        /// The signing time as local time. The package reads /M into the UTC clock time marked
+        /// Local, so it is marked UTC here and turned into local time.
+        /// </summary>
+        public DateTime SignDate
+        {
+            get
+            {
+                DateTime d = inner.SignDate;
+                return d.Kind == DateTimeKind.Unspecified ? d : DateTime.SpecifyKind(d, DateTimeKind.Utc).ToLocalTime();
+            }
+        }
 
         /// <summary>The signature's timestamp token, or null.</summary>
         public TimeStampToken TimeStampToken { get { return inner.TimeStampToken; } }
