@@ -150,7 +150,8 @@ namespace MPKISigning.Tests
                 string key = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json.Serialize(new VELTARALicense { LicenseTerms = terms, Signature = Convert.ToBase64String(new byte[256]) })));
                 Authorization.SetKey(key);
                 Exception made = Assert.ThrowsAny<Exception>(() => new PdfSigner(Support.MakeContract(), Support.Temp(".pdf"), Support.Phone));
-                Assert.Contains("License key not found", made.InnerException.Message);
+                Assert.Equal(none.Message, made.Message);
+                Assert.NotNull(made.InnerException);
             }
             finally
             {

@@ -80,7 +80,7 @@ namespace MPKISigning.Tests
         {
             string first = Support.Temp(".pdf"), second = Support.Temp(".pdf");
             Support.NewSigner(Support.MakeContract(), first, Support.Phone, "", mssp).SignLoc(1, 50, 600, 150, 80);
-            Support.NewSigner(first, second, Support.Phone, "", mssp).SignLoc(0, 300, 100, 150, 80);
+            Support.NewSigner(first, second, Support.Phone, "", mssp).SignLoc(2, 300, 100, 150, 80);
             AssertSignedBy(second, 2);
             Assert.Equal(50, Box(second, 1).Left, 0);
             Assert.Equal(300, Box(second, 2).Left, 0);
