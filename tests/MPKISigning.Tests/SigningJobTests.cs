@@ -93,7 +93,7 @@ namespace MPKISigning.Tests
             PdfSigner signer = Support.NewSigner(Support.MakeContract(), output, "", Support.SignerName);
             signer.PreviewSignature();
             Assert.True(PdfSigner.IsPDF(output));
-            Assert.NotNull(Box(output, 2));
+            Assert.Equal(180, Box(output, 2).Width, 0);
             Assert.Equal(SignatureValidity.Unreadable, new PdfVerifier(output).Verify().Single().SignatureStatus);
         }
 
