@@ -70,24 +70,13 @@ namespace MPKISigning.Tests
             Assert.Equal(CertVerificationStatus.BadChain, Check(selfSigned, DateTime.Now, true, false));
         }
 
-        static string SignedPdf()
-        {
-            string output = Support.Temp(".pdf");
-            Support.NewSigner(Support.MakeContract(), output, Support.Phone).SignLoc(1, 50, 600, 150, 80);
-            return output;
-        }
-
         [Fact]
         public void PdfVerifier_tells_intact_changed_and_unsigned_files_apart()
         {
-            string signed = SignedPdf();
+            string signed = Support.SignedPdf(Support.Phone);
             Assert.Equal(SignatureValidity.Valid, new PdfVerifier(signed).Verify().Single().SignatureStatus);
-            byte[] bytes = File.ReadAllBytes(signed);
-            // White space for white space inside the first signed range: the file still reads
-            // the same, but its bytes differ.
-            bytes[System.Text.Encoding.ASCII.GetString(bytes).IndexOf(" 0 obj")] = (byte)'\n';
             string changed = Support.Temp(".pdf");
-            File.WriteAllBytes(changed, bytes);
+            File.WriteAllBytes(changed, Support.Tampered(signed));
             Assert.Equal(SignatureValidity.Modified, new PdfVerifier(changed).Verify().Single().SignatureStatus & SignatureValidity.Modified);
             Assert.Empty(new PdfVerifier(Support.MakeContract()).Verify());
         }

@@ -86,9 +86,7 @@ namespace MPKISigning.Tests
         [Fact]
         public void Verify_gives_a_verdict_per_signature_and_document()
         {
-            string signed = Support.Temp(".pdf");
-            Support.NewSigner(Support.MakeContract(), signed, Support.Phone).SignLoc(1, 50, 600, 150, 80);
-            var ok = Verify(File.ReadAllBytes(signed));
+            var ok = Verify(File.ReadAllBytes(Support.SignedPdf(Support.Phone)));
             Assert.Equal(0, Status(ok, "DocumentStatus"));
             var sig = (Dictionary<string, object>)((System.Collections.ArrayList)ok["SignatureDetails"])[0];
             Assert.Equal(Support.SignerName, ((Dictionary<string, object>)((Dictionary<string, object>)sig["SigInfo"])["SignerCert"])["Subject"]);
@@ -103,21 +101,14 @@ namespace MPKISigning.Tests
         [Fact]
         public void Verify_rates_a_revoked_signer_and_a_changed_file_invalid()
         {
-            string revoked = Support.Temp(".pdf");
-            PdfSigner signer = Support.NewSigner(Support.MakeContract(), revoked, Support.RevokedPhone);
-            signer.AllowOnlineCheckingCert = false;
-            signer.SignLoc(1, 50, 600, 150, 80);
-            var answer = Verify(File.ReadAllBytes(revoked));
+            // Signed without an online check, which would have refused the revoked certificate.
+            var answer = Verify(File.ReadAllBytes(Support.SignedPdf(Support.RevokedPhone, false)));
             Assert.Equal(2, Status(answer, "DocumentStatus"));
             var sig = (Dictionary<string, object>)((System.Collections.ArrayList)answer["SignatureDetails"])[0];
             Assert.Equal(2, Status((Dictionary<string, object>)sig["ValidationDetails"], "SignerCertStatus"));
             Assert.Equal(0, Status((Dictionary<string, object>)sig["ValidationDetails"], "Integrity"));
 
-            string good = Support.Temp(".pdf");
-            Support.NewSigner(Support.MakeContract(), good, Support.Phone).SignLoc(1, 50, 600, 150, 80);
-            byte[] bytes = File.ReadAllBytes(good);
-            bytes[System.Text.Encoding.ASCII.GetString(bytes).IndexOf(" 0 obj")] = (byte)'\n';
-            var changed = (Dictionary<string, object>)((System.Collections.ArrayList)Verify(bytes)["SignatureDetails"])[0];
+            var changed = (Dictionary<string, object>)((System.Collections.ArrayList)Verify(Support.Tampered(Support.SignedPdf(Support.Phone)))["SignatureDetails"])[0];
             Assert.Equal(2, Status((Dictionary<string, object>)changed["ValidationDetails"], "Integrity"));
         }
     }

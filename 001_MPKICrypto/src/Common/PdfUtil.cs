@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -43,7 +44,7 @@ namespace Common
                     }
                     string content = sb.ToString();
                     List<System.util.RectangleJ> locations = new List<System.util.RectangleJ>();
-                    for (int at = content.IndexOf(wanted); wanted.Length > 0 && at >= 0; at = content.IndexOf(wanted, at + wanted.Length))
+                    for (int at = content.IndexOf(wanted, StringComparison.Ordinal); wanted.Length > 0 && at >= 0; at = content.IndexOf(wanted, at + wanted.Length, StringComparison.Ordinal))
                     {
                         IEnumerable<Letter> hit = letters.Skip(owner[at]).Take(owner[at + wanted.Length - 1] - owner[at] + 1);
                         double left = hit.Min(l => l.GlyphRectangle.Left), right = hit.Max(l => l.GlyphRectangle.Right);
