@@ -106,6 +106,9 @@ namespace MPKISigning.Tests
             Assert.Matches("^[0-9]{6}$", vi.ValicationCode);
             var json = new System.Web.Script.Serialization.JavaScriptSerializer();
             vi = json.Deserialize<ValidationInfo>(json.Serialize(vi));
+            // The second step comes later (the signer compares the code first): the signed
+            // attributes must come out the same at another time.
+            System.Threading.Thread.Sleep(1100);
             PdfSigner final = Support.NewSigner(temp, output, Support.Phone, "", mssp);
             final.SignFinal(vi);
             AssertSignedBy(output, 1);

@@ -16,14 +16,12 @@ namespace iTextSharp.text.pdf.security
         private readonly string tsaUsername;
         private readonly string tsaPassword;
         private readonly string digestAlgorithm;
-        internal readonly int TokenSizeEstimate;
 
         public TSAClientBouncyCastle(string url, string username, string password, int tokSzEstimate, string digestAlgorithm)
         {
             tsaURL = url;
             tsaUsername = username;
             tsaPassword = password;
-            TokenSizeEstimate = tokSzEstimate;
             this.digestAlgorithm = digestAlgorithm;
         }
 
