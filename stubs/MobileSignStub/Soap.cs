@@ -28,6 +28,8 @@ namespace MobileSignStub
         static readonly XNamespace Mss = "http://uri.etsi.org/TS102204/v1.1.2#";
         static readonly XNamespace Ext = "http://ae.mobile-id.vn/TS102204/ext/v1.0.0";
         static int transactions;
+        // The AP transaction ids seen so far, per AP: the MSSP refuses one used before.
+        static readonly HashSet<string> apTransIds = new HashSet<string>();
 
         /// <summary>Answers one SOAP request on path; returns the response envelope (a fault throws SoapFault).</summary>
         public static XDocument Handle(string path, string soapAction, XDocument request, Pki pki, out string note)
@@ -146,9 +148,16 @@ namespace MobileSignStub
                         new XElement(Ext + "X509Certificate", Convert.ToBase64String(s.Cert.GetEncoded())))));
         }
 
-        /// <summary>Version attributes, and AP_Info and MSSP_Info echoed from the request.</summary>
+        /// <summary>
+        /// Version attributes, and AP_Info and MSSP_Info echoed from the request; a transaction id
+        /// the AP has used before is refused.
+        /// </summary>
         static object[] Header(XElement req)
         {
+            XElement ap = req.Element(Mss + "AP_Info");
+            string transId = (string)ap?.Attribute("AP_ID") + " " + (string)ap?.Attribute("AP_TransID");
+            lock (apTransIds)
+                if (!apTransIds.Add(transId)) throw new SoapFault("Client", "101 WRONG_PARAM: AP_TransID used before: " + transId);
             return new object[] {
                 new XAttribute("MajorVersion", "1"),
                 new XAttribute("MinorVersion", "1"),

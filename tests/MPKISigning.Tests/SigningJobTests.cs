@@ -114,6 +114,21 @@ namespace MPKISigning.Tests
             AssertSignedBy(output, 1);
         }
 
+        [Fact]
+        public void SignFinal_into_the_temp_file_itself_keeps_it_until_signed()
+        {
+            string temp = Support.Temp(".pdf");
+            PdfSigner signer = Support.NewSigner(Support.MakeContract(), temp, Support.Phone, Support.SignerName);
+            ValidationInfo vi = signer.CalculateVC();
+            byte[] prepared = File.ReadAllBytes(temp);
+            signer.Phone = Support.UnknownPhone;
+            Assert.ThrowsAny<Exception>(() => signer.SignFinal(vi));
+            Assert.Equal(prepared, File.ReadAllBytes(temp));
+            signer.Phone = Support.Phone;
+            signer.SignFinal(vi);
+            AssertSignedBy(temp, 1);
+        }
+
         static void AssertSignature(string algorithm, X509Certificate2 cert, byte[] data, byte[] signature)
         {
             ISigner v = SignerUtilities.GetSigner(algorithm);
@@ -130,7 +145,7 @@ namespace MPKISigning.Tests
             byte[] data = System.Text.Encoding.UTF8.GetBytes("dữ liệu cần ký");
             AssertSignature("SHA256withRSA", cert, data, new APSignature(Support.Phone, "Ký", cert, "SHA-256").Sign(data));
             var pss = new APPSSSignature(Support.Phone, "Ký", cert, "SHA256");
-            Assert.Equal("SHA256withRSA", pss.GetEncryptionAlgorithm());
+            Assert.Equal("RSA", pss.GetEncryptionAlgorithm());
             AssertSignature("SHA256withRSAandMGF1", cert, data, pss.Sign(data));
         }
 
@@ -138,6 +153,7 @@ namespace MPKISigning.Tests
         public void MSSP_fetches_the_certificate_and_signs_pkcs1_and_pss()
         {
             MSSP_API api = Support.NewMssp();
+            // Three requests within a second: the MSSP refuses a transaction id used before.
             var cert = new X509Certificate2(api.GetCert(Support.Phone));
             Assert.Equal(Support.SignerName, new CertInfo(cert).CommonName);
             byte[] data = System.Text.Encoding.UTF8.GetBytes("dữ liệu cần ký");

@@ -26,9 +26,8 @@ namespace MPKICrypto
             this.phoneNumber = phoneNumber;
             this.signerCert = signerCert;
             digestName = DigestAlgorithms.GetDigest(DigestAlgorithms.GetAllowedDigests(hashAlgorithm));
-            // Produces names such as "SHA256withRSA", which iTextSharp reads to build the
-            // signature algorithm entry.
-            encryptionName = digestName + "with" + "RSA";
+            // iTextSharp takes the bare key algorithm name for the signature algorithm entry.
+            encryptionName = "RSA";
         }
         private static bool CustomXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {

@@ -107,10 +107,8 @@ namespace MPKICrypto
         /// <returns>The signature returned by the service.</returns>
         public virtual byte[] Sign(string phone, String messageToBeDisplayed, byte[] message)
         {
-            // The transaction id has minute resolution plus a quarter-hour digit, so two requests
-            // in the same minute get the same id; for example 14:37 on a day gives "PDF-" then
-            // yyMMdd, "0237" (12-hour "hh"), then "2".
-            String transactionId = "PDF-" + DateTime.Now.ToString("yyMMddhhmm") + (DateTime.Now.Minute / 15);
+            // Every request carries a transaction id of its own, as the service requires.
+            String transactionId = "PDF-" + Guid.NewGuid().ToString("N");
             String transactionId_ = transactionId;
             String phoneNumber = phone;
             byte[] messageDataBytes = message;
@@ -132,8 +130,6 @@ namespace MPKICrypto
             aPInfoObj.AP_ID = this.apID;						//받은 아이디
             aPInfoObj.AP_PWD = this.apPwd;				//받은 비밀번호
             aPInfoObj.AP_TransID = transactionId_;
-            // The instant is read separately from the transaction id, so a request built across a
-            // minute boundary can carry an instant that does not match the id.
             aPInfoObj.Instant = DateTime.Now;
             mssSignatureReqObj.AP_Info = aPInfoObj;
             // MSSP_Info
@@ -239,8 +235,8 @@ namespace MPKICrypto
         public virtual byte[] SignPSS(string phone, String messageToBeDisplayed, byte[] message)
         {
             #region setMSS_SignatureReqParameter
-            // Same id scheme as Sign: requests in the same minute share the id.
-            String transactionId = "PDF-" + DateTime.Now.ToString("yyMMddhhmm") + (DateTime.Now.Minute / 15);
+            // Same id scheme as Sign: a new id for every request.
+            String transactionId = "PDF-" + Guid.NewGuid().ToString("N");
             String transactionId_ = transactionId;
             String phoneNumber = phone;
             byte[] messageDataBytes = message;
@@ -352,8 +348,8 @@ namespace MPKICrypto
         {
 
             #region setRequestParameter
-            // Same minute-based transaction id as the signing methods.
-            String transactionId = "PDF-" + DateTime.Now.ToString("yyMMddhhmm") + (DateTime.Now.Minute / 15);
+            // Same transaction id scheme as the signing methods.
+            String transactionId = "PDF-" + Guid.NewGuid().ToString("N");
             String transactionId_ = transactionId;
             String phoneNumber = phone;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;

@@ -31,8 +31,8 @@ namespace MPKICrypto
             this.phoneNumber = phoneNumber;
             this.signerCert = signerCert;
             this.hashAlgorithm = DigestAlgorithms.GetDigest(DigestAlgorithms.GetAllowedDigests(hashAlgorithm));
-            // The encryption name is the digest name with a fixed suffix appended, not a lookup.
-            this.encryptionAlgorithm = this.hashAlgorithm + "ENCRYPTION_SUFFIX";
+            // iTextSharp takes the bare key algorithm name.
+            this.encryptionAlgorithm = "RSA";
             this.MSSP_API = api;
         }
 

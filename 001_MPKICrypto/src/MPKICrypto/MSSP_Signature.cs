@@ -67,8 +67,8 @@ namespace MPKICrypto
             // The name is mapped to an OID and back, so an alias is normalised to the library's
             // canonical digest name.
             this.hashAlgorithm = DigestAlgorithms.GetDigest(DigestAlgorithms.GetAllowedDigests(hashAlgorithm));
-            // The encryption algorithm is fixed whatever digest was chosen.
-            this.encryptionAlgorithm = "SHA256WithRSA";
+            // The key algorithm is fixed whatever digest was chosen; iTextSharp takes its bare name.
+            this.encryptionAlgorithm = "RSA";
             this.MSSP_API = api;
         }
 
@@ -85,7 +85,7 @@ namespace MPKICrypto
         /// <summary>
         /// Return the Encryption Algorithm.  
         /// </summary>
-        /// <returns><c>SHA256WithRSA</c></returns>
+        /// <returns><c>RSA</c></returns>
         public virtual string GetEncryptionAlgorithm()
         {
             return this.encryptionAlgorithm;

@@ -647,10 +647,12 @@ namespace MPKICrypto
                     }
                     catch (System.Security.SecurityException)
                     {
+                        readerSign.Close();
                         throw new Exception("The application does not have permission to this drive or directory! Please change the Path.");
                     }
                     catch (IOException)
                     {
+                        readerSign.Close();
                         throw new Exception("Can't write in the selected drive or directory! Please change the Path.");
                     }
                     // a missing or too large page number means the last page
@@ -1014,10 +1016,12 @@ namespace MPKICrypto
                     }
                     catch (System.Security.SecurityException)
                     {
+                        readerSign.Close();
                         throw new SignatureException("The application does not have permission to this drive or directory! Please change the Path.");
                     }
                     catch (IOException)
                     {
+                        readerSign.Close();
                         throw new SignatureException("Can't write in the selected drive or directory! Please change the Path.");
                     }
                     // Unlike SignPDFAtLocation, an out-of-range page is an error here rather than
@@ -1025,6 +1029,7 @@ namespace MPKICrypto
                     int pageNumber = intSigPage;
                     if (pageNumber <= 0 || pageNumber > readerSign.NumberOfPages)
                     {
+                        readerSign.Close();
                         throw new SignatureException("The page to sign does not exist");
                     }
                     bool hasSignatures = readerSign.AcroFields.GetSignatureNames().Count > 0;
@@ -1164,6 +1169,7 @@ namespace MPKICrypto
             try
             {
                 PdfReader pdfReader = new PdfReader(filename);
+                pdfReader.Close();
                 return true;
             }
             catch (iTextSharp.text.exceptions.InvalidPdfException)
@@ -1327,15 +1333,18 @@ namespace MPKICrypto
                     }
                     catch (System.Security.SecurityException)
                     {
+                        readerSign.Close();
                         throw new SignatureException("The application does not have permission to this drive or directory! Please change the Path.");
                     }
                     catch (IOException)
                     {
+                        readerSign.Close();
                         throw new SignatureException("Can't write in the selected drive or directory! Please change the Path.");
                     }
                     int pageNumber = intSigPage;
                     if (pageNumber <= 0 || pageNumber > readerSign.NumberOfPages)
                     {
+                        readerSign.Close();
                         throw new SignatureException("The page to sign does not exist");
                     }
                     bool hasSignatures = readerSign.AcroFields.GetSignatureNames().Count > 0;
@@ -1481,15 +1490,18 @@ namespace MPKICrypto
                     }
                     catch (System.Security.SecurityException)
                     {
+                        readerSign.Close();
                         throw new SignatureException("The application does not have permission to this drive or directory! Please change the Path.");
                     }
                     catch (IOException)
                     {
+                        readerSign.Close();
                         throw new SignatureException("Can't write in the selected drive or directory! Please change the Path.");
                     }
                     int pageNumber = intSigPage;
                     if (pageNumber <= 0 || pageNumber > readerSign.NumberOfPages)
                     {
+                        readerSign.Close();
                         throw new SignatureException("The page to sign does not exist");
                     }
                     bool hasSignatures = readerSign.AcroFields.GetSignatureNames().Count > 0;
@@ -1567,10 +1579,10 @@ namespace MPKICrypto
                     {
                         LogUtil.Error(new Exception("Phiên ký bị lỗi", ex_signer));
                         // Only this one message is mapped to a new exception. Other failures are
-                        // only logged, and vi comes back as the empty ValidationInfo created
-                        // above.
+                        // thrown on as they are, so the output file is removed below.
                         if (ex_signer.Message.Contains("XML response 22"))
                             throw new SignatureException("Thuê bao chưa trả lời yêu cầu ký số. Vui lòng thử lại sau");
+                        throw;
                     }
                 }
 
@@ -1629,6 +1641,9 @@ namespace MPKICrypto
             }
             PdfReader readerSign = null;
             FileStream fout = null;
+            // When OutputPdf is the temp file itself, the output is written beside it and moved
+            // over it once whole, so the file being read is neither truncated nor lost on failure.
+            string outputPath = Path.GetFullPath(pdfOutputPath) == Path.GetFullPath(vi.TempFileName) ? pdfOutputPath + ".signing" : pdfOutputPath;
             try
             {
                 X509CertificateParser cp = new X509CertificateParser();
@@ -1636,9 +1651,7 @@ namespace MPKICrypto
                 readerSign = new PdfReader(vi.TempFileName);
                 try
                 {
-                    // When OutputPdf is the same path as vi.TempFileName, FileMode.Create
-                    // truncates the file being read, so the two paths are expected to differ.
-                    fout = new FileStream(pdfOutputPath, FileMode.Create);
+                    fout = new FileStream(outputPath, FileMode.Create);
                 }
                 catch (System.Security.SecurityException)
                 {
@@ -1725,7 +1738,13 @@ namespace MPKICrypto
                 // This resumes at the closing '>' of the Contents string and copies through the
                 // end of the second covered range.
                 StreamUtil.CopyBytes(readerIrasSign, gaps[2] - 1, gaps[3] + 1, fout);
-
+                if (outputPath != pdfOutputPath)
+                {
+                    fout.Close();
+                    readerSign.Close();
+                    File.Delete(pdfOutputPath);
+                    File.Move(outputPath, pdfOutputPath);
+                }
             }
             catch (Exception kk)
             {
@@ -1733,11 +1752,11 @@ namespace MPKICrypto
                 {
                     fout.Close(); // Close output file to be able to remove it
                 }
-                if (File.Exists(pdfOutputPath))
+                if (File.Exists(outputPath))
                 {
                     try
                     {
-                        File.Delete(pdfOutputPath);
+                        File.Delete(outputPath);
                     }
                     catch { }
                 }

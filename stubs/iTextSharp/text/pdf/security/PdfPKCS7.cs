@@ -70,11 +70,13 @@ namespace iTextSharp.text.pdf.security
         }
 
         /// <summary>
-        /// Sets the signature made outside. Any encryption name with RSA in it ("RSA",
-        /// "SHA256WithRSA", "SHA256withRSA") is taken as RSA PKCS#1 v1.5.
+        /// Sets the signature made outside. The encryption name is the bare key algorithm name;
+        /// the stand-in knows "RSA" (PKCS#1 v1.5) alone and refuses any other name.
         /// </summary>
         public void SetExternalDigest(byte[] digest, byte[] RSAdata, string digestEncryptionAlgorithm)
         {
+            if (digestEncryptionAlgorithm != null && digestEncryptionAlgorithm != "RSA")
+                throw new ArgumentException("Unknown key algorithm: " + digestEncryptionAlgorithm);
             externalDigest = digest;
         }
 
