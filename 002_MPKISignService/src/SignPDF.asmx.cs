@@ -9,6 +9,7 @@ using System.Web;
 using System.Web.Configuration;
 using System.Web.Script.Serialization;
 using System.Web.Services;
+using System.Web.Services.Protocols;
 using iTextSharp.text.pdf;
 using log4net;
 using log4net.Config;
@@ -212,7 +213,7 @@ namespace MPKISignService
                 }       
                 
             }
-            return null;
+            throw new SoapException(respMessage, SoapException.ServerFaultCode);
         }
 
         [WebMethod]
@@ -423,7 +424,7 @@ namespace MPKISignService
                 }
 
             }
-            return null;
+            throw new SoapException(respMessage, SoapException.ServerFaultCode);
         }
 
         [WebMethod]
@@ -548,9 +549,13 @@ namespace MPKISignService
                 try
                 {
                     if (File.Exists(outPdf)) File.Delete(outPdf);
-                    if (File.Exists(filename)) File.Delete(filename);
-                    if (File.Exists(fileIdPath)) File.Delete(fileIdPath);
-                    if (File.Exists(tempFile)) File.Delete(tempFile);
+                    // After a failure the stored state stays, so SignFinal can be called again.
+                    if (respMessage == "")
+                    {
+                        if (File.Exists(filename)) File.Delete(filename);
+                        if (File.Exists(fileIdPath)) File.Delete(fileIdPath);
+                        if (File.Exists(tempFile)) File.Delete(tempFile);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -558,7 +563,7 @@ namespace MPKISignService
                 }
 
             }
-            return null;
+            throw new SoapException(respMessage, SoapException.ServerFaultCode);
         }
 
         [WebMethod]
@@ -750,7 +755,7 @@ namespace MPKISignService
                 }
 
             }
-            return null;
+            throw new SoapException(respMessage, SoapException.ServerFaultCode);
         }
 
         [WebMethod]
@@ -849,7 +854,7 @@ namespace MPKISignService
                 }
 
             }
-            return null;
+            throw new SoapException(respMessage, SoapException.ServerFaultCode);
         }
 
         [WebMethod]
@@ -921,7 +926,7 @@ namespace MPKISignService
                 log.Error(respMessage, e);
             }
 
-            return null;
+            throw new SoapException(respMessage, SoapException.ServerFaultCode);
         }
 
 
@@ -1115,7 +1120,7 @@ namespace MPKISignService
                 }
 
             }
-            return null;
+            throw new SoapException(respMessage, SoapException.ServerFaultCode);
         }
 
         private string GetCertFilePath(String phone)

@@ -55,8 +55,7 @@ namespace MPKISignService
                     // both work on a file path.
                     if (!PdfSigner.IsPDF(filename))
                     {
-                        // errMessage is still empty at this point, so a file that is not a PDF
-                        // comes back as status 503 with an empty description.
+                        errMessage = "Lỗi xác thực: Nội dung tệp PDF không hợp lệ";
                         result = new PdfVerificationResult
                         {
                             DocumentStatus = new StatusDescription
@@ -184,11 +183,10 @@ namespace MPKISignService
                         try
                         {
                             CertChecker chk = new CertChecker(new System.Security.Cryptography.X509Certificates.X509Certificate2(sig.SignerCert), chkDate, true, false, null);
-                            // Online revocation lookups are allowed only when the
-                            // REVOCATION_CHECKING_CRL setting is exactly "1"; a missing or any
-                            // other value turns them off. The revocationChecking parameter is not
-                            // consulted.
-                            chk.OnlineCheckingAllowed = revokeChecking == "1";
+                            // Online revocation lookups are made when the caller asks for them
+                            // (revocationChecking) or the REVOCATION_CHECKING_CRL setting is
+                            // exactly "1".
+                            chk.OnlineCheckingAllowed = revocationChecking || revokeChecking == "1";
                             chk.CheckingViaOcsp = false;
 
                             CertVerificationStatus status = chk.Check();
@@ -275,7 +273,7 @@ namespace MPKISignService
                             try
                             {
                                 CertChecker chk = new CertChecker(new System.Security.Cryptography.X509Certificates.X509Certificate2(sig.TSACert), chkDate, true, false, null);
-                                chk.OnlineCheckingAllowed = revokeChecking == "1";
+                                chk.OnlineCheckingAllowed = revocationChecking || revokeChecking == "1";
                                 chk.CheckingViaOcsp = false;
 
                                 CertVerificationStatus status = chk.Check();

@@ -24,7 +24,7 @@ namespace MPKISigning.Tests
             string b64 = Support.Soap("SignPDF", SignNs, "GetCert", ("phone", Support.Phone));
             Assert.Equal(Support.SignerName, new CertInfo(Convert.FromBase64String(b64)).CommonName);
             Assert.Equal(Convert.FromBase64String(b64), File.ReadAllBytes(Path.Combine(Support.Top, "002_MPKISignService", "src", "certs", "_" + Support.Phone + ".cer")));
-            Assert.Null(Support.Soap("SignPDF", SignNs, "GetCert", ("phone", Support.UnknownPhone)));
+            Assert.Contains("Không lấy được thông tin chứng thư số", Assert.ThrowsAny<Exception>(() => Support.Soap("SignPDF", SignNs, "GetCert", ("phone", Support.UnknownPhone))).Message);
         }
 
         public static IEnumerable<object[]> LicensedCalls()
@@ -40,10 +40,11 @@ namespace MPKISigning.Tests
         }
 
         [Theory, MemberData(nameof(LicensedCalls))]
-        public void Signing_methods_answer_null_without_a_licence_key_and_log_it(string method, (string, object)[] args)
+        public void Signing_methods_answer_a_fault_without_a_licence_key_and_log_it(string method, (string, object)[] args)
         {
             long before = File.Exists(Log) ? new FileInfo(Log).Length : 0;
-            Assert.Null(Support.Soap("SignPDF", SignNs, method, args));
+            Exception fault = Assert.ThrowsAny<Exception>(() => Support.Soap("SignPDF", SignNs, method, args));
+            Assert.Contains("Thông tin mã đăng ký chưa được thiết lập", fault.Message);
             string added;
             using (var s = new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
@@ -73,9 +74,9 @@ namespace MPKISigning.Tests
             Assert.Equal(504, code(new (string, object)[] { ("messageToBeDisplayed", "Ký"), ("phone", Support.Phone), ("message", new byte[1]) }));
         }
 
-        static Dictionary<string, object> Verify(byte[] pdf)
+        static Dictionary<string, object> Verify(byte[] pdf, bool revocationChecking = true)
         {
-            return Json.Deserialize<Dictionary<string, object>>(Support.Soap("VerifyPDF", SignNs, "Verify", ("inPdf", pdf), ("revocationChecking", true)));
+            return Json.Deserialize<Dictionary<string, object>>(Support.Soap("VerifyPDF", SignNs, "Verify", ("inPdf", pdf), ("revocationChecking", revocationChecking)));
         }
 
         static int Status(Dictionary<string, object> d, string key)
@@ -110,6 +111,42 @@ namespace MPKISigning.Tests
 
             var changed = (Dictionary<string, object>)((System.Collections.ArrayList)Verify(Support.Tampered(Support.SignedPdf(Support.Phone)))["SignatureDetails"])[0];
             Assert.Equal(2, Status((Dictionary<string, object>)changed["ValidationDetails"], "Integrity"));
+        }
+
+        static int SignerCertStatus(Dictionary<string, object> answer)
+        {
+            var sig = (Dictionary<string, object>)((System.Collections.ArrayList)answer["SignatureDetails"])[0];
+            return Status((Dictionary<string, object>)sig["ValidationDetails"], "SignerCertStatus");
+        }
+
+        // Written beside it and renamed over it, so that the service never reads half a file; a
+        // request made while the service starts again can hang, so none is made for a while.
+        static void SetConfig(string config, string text)
+        {
+            File.WriteAllText(config + ".new", text);
+            File.Replace(config + ".new", config, null);
+            System.Threading.Thread.Sleep(3000);
+        }
+
+        [Fact]
+        public void Verify_checks_revocation_online_when_the_caller_asks_whatever_the_setting()
+        {
+            string config = Path.Combine(Support.Top, "002_MPKISignService", "src", "Web.config");
+            string shipped = File.ReadAllText(config);
+            byte[] revoked = File.ReadAllBytes(Support.SignedPdf(Support.RevokedPhone, false));
+            try
+            {
+                // The service starts again on the changed setting; unasked, it then checks offline only.
+                SetConfig(config, shipped.Replace("\"REVOCATION_CHECKING_CRL\" value=\"1\"", "\"REVOCATION_CHECKING_CRL\" value=\"0\""));
+                for (int i = 0; i < 60 && SignerCertStatus(Verify(revoked, false)) != 0; i++) System.Threading.Thread.Sleep(500);
+                Assert.Equal(0, SignerCertStatus(Verify(revoked, false)));
+                Assert.Equal(2, SignerCertStatus(Verify(revoked, true)));
+            }
+            finally
+            {
+                SetConfig(config, shipped);
+                for (int i = 0; i < 60 && SignerCertStatus(Verify(revoked, false)) != 2; i++) System.Threading.Thread.Sleep(500);
+            }
         }
     }
 }
