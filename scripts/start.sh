@@ -4,7 +4,7 @@
 # TERM signal stops all of them. Build first: dotnet build MPKISigning.sln
 set -eu
 top=$(cd "$(dirname "$0")/.." && pwd)
-web="$top/002_MPKISignService/src"
+web="$top/MPKISignService/src"
 pki="$top/stubs/MobileSignStub/pki"
 run="${TMPDIR:-/tmp}/mpki-run"
 export MONO_IOMAP=all

@@ -15,7 +15,7 @@ namespace MPKISigning.Tests
     public class WebServiceTests
     {
         const string SignNs = "http://signing.example/", Pkcs1Ns = "http://ca.example/";
-        static readonly string Log = Path.Combine(Support.Top, "002_MPKISignService", "src", "logs", "MPKISignService.log");
+        static readonly string Log = Path.Combine(Support.Top, "MPKISignService", "src", "logs", "MPKISignService.log");
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
         [Fact]
@@ -23,7 +23,7 @@ namespace MPKISigning.Tests
         {
             string b64 = Support.Soap("SignPDF", SignNs, "GetCert", ("phone", Support.Phone));
             Assert.Equal(Support.SignerName, new CertInfo(Convert.FromBase64String(b64)).CommonName);
-            Assert.Equal(Convert.FromBase64String(b64), File.ReadAllBytes(Path.Combine(Support.Top, "002_MPKISignService", "src", "certs", "_" + Support.Phone + ".cer")));
+            Assert.Equal(Convert.FromBase64String(b64), File.ReadAllBytes(Path.Combine(Support.Top, "MPKISignService", "src", "certs", "_" + Support.Phone + ".cer")));
             Assert.Contains("Không lấy được thông tin chứng thư số", Assert.ThrowsAny<Exception>(() => Support.Soap("SignPDF", SignNs, "GetCert", ("phone", Support.UnknownPhone))).Message);
         }
 
@@ -131,7 +131,7 @@ namespace MPKISigning.Tests
         [Fact]
         public void Verify_checks_revocation_online_when_the_caller_asks_whatever_the_setting()
         {
-            string config = Path.Combine(Support.Top, "002_MPKISignService", "src", "Web.config");
+            string config = Path.Combine(Support.Top, "MPKISignService", "src", "Web.config");
             string shipped = File.ReadAllText(config);
             byte[] revoked = File.ReadAllBytes(Support.SignedPdf(Support.RevokedPhone, false));
             try
