@@ -420,20 +420,20 @@ namespace MPKICrypto
                 (sig.SignatureRenderingMode == iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION && sig.SignatureGraphic != null))
             {
                 r2 = new iTextSharp.text.Rectangle(2.5f, 2.5f, width / 2 - 2.5f, height - 2.5f);
-                r1 = new iTextSharp.text.Rectangle(width / 2 + 0.25f, 0.5f, width - 0.25f, height - 0.5f);
+                r1 = new iTextSharp.text.Rectangle(width / 2 + 0.25f, SigMargin, width - 0.25f, height - SigMargin);
                 if (height > width)
                 {
-                    r2 = new iTextSharp.text.Rectangle(0.5f, height / 2, width -0.5f, height);
-                    r1 = new iTextSharp.text.Rectangle(0.5f, 0.5f, width - 0.5f, height / 2 - 0.5f);
+                    r2 = new iTextSharp.text.Rectangle(SigMargin, height / 2, width - SigMargin, height);
+                    r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height / 2 - SigMargin);
                 }
             }
             else if (sig.SignatureRenderingMode == iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
-                r2 = new iTextSharp.text.Rectangle(0.5f, 0.5f, width - 0.5f, height - 0.5f);
+                r2 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height - SigMargin);
             }
             else
             {
-                r1 = new iTextSharp.text.Rectangle(0.5f, 0.5f, width-0.5f, height*1-0.5f);                
+                r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height*1 - SigMargin);                
             }
             
             PdfTemplate n2 = sig.GetLayer(2);
@@ -442,7 +442,7 @@ namespace MPKICrypto
             {
                 iTextSharp.text.pdf.ColumnText ct2 = new iTextSharp.text.pdf.ColumnText(n2);
                 ct2.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;    
-                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, 0, Element.ALIGN_MIDDLE);
+                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, NoLeading, Element.ALIGN_MIDDLE);
                 iTextSharp.text.Image img = sig.SignatureGraphic;
                 img.ScaleToFit(r2.Width, r2.Height);
                 Paragraph imgParagraph = new Paragraph();
@@ -454,15 +454,15 @@ namespace MPKICrypto
                 imgY = imgY - ((r2.Height - img.ScaledHeight)/2);
                 if (height > width)
                 {
-                    r1 = new iTextSharp.text.Rectangle(0.5f, 0.5f, width - 0.5f, height / 2 - 0.5f + (r2.Height - img.ScaledHeight));
-                    imgParagraph.Add(new Chunk(img, 0.5f, - img.ScaledHeight+15, false));
+                    r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height / 2 - SigMargin + (r2.Height - img.ScaledHeight));
+                    imgParagraph.Add(new Chunk(img, SigMargin, - img.ScaledHeight+15, false));
                 }
                 else
                 {
                     // The text column starts further left by the horizontal space the scaled image
                     // leaves unused in r2, so narrow images give more room to the text.
-                    r1 = new iTextSharp.text.Rectangle((width / 2)+ 2 - (r2.Width - img.ScaledWidth), 2.5f, width - 0.5f, height - 0.5f);
-                    imgParagraph.Add(new Chunk(img, 0.5f, imgY, false));
+                    r1 = new iTextSharp.text.Rectangle((width / 2)+ 2 - (r2.Width - img.ScaledWidth), 2.5f, width - SigMargin, height - SigMargin);
+                    imgParagraph.Add(new Chunk(img, SigMargin, imgY, false));
                 }  
                 ct2.AddElement(imgParagraph);
                 int go = ct2.Go();
@@ -471,7 +471,7 @@ namespace MPKICrypto
             {
                 iTextSharp.text.pdf.ColumnText ct2 = new iTextSharp.text.pdf.ColumnText(n2);
                 ct2.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
-                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, 0, Element.ALIGN_MIDDLE);
+                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, NoLeading, Element.ALIGN_MIDDLE);
 
                 iTextSharp.text.Image img = sig.SignatureGraphic;
                 img.ScaleToFit(r2.Width, r2.Height);
@@ -497,7 +497,7 @@ namespace MPKICrypto
                 // The first Go(true) is a simulation that only measures where the text ends. Its
                 // YLine is then used to shift the real column and center the text vertically.
                 ct2.Go(true);
-                ct2.SetSimpleColumn(new Phrase(sig.Layer2Text, sig.Layer2Font), r1.Left, r1.Bottom-ct2.YLine / 2, r1.Right, r1.Top+0.5f-ct2.YLine / 2, fontSize, Element.ALIGN_LEFT);
+                ct2.SetSimpleColumn(new Phrase(sig.Layer2Text, sig.Layer2Font), r1.Left, r1.Bottom-ct2.YLine / 2, r1.Right, r1.Top + SigMargin - ct2.YLine / 2, fontSize, Element.ALIGN_LEFT);
                 int go = ct2.Go();
             }
         }
@@ -533,21 +533,21 @@ namespace MPKICrypto
             if (sig.SignatureRenderingMode == iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.NAME_AND_DESCRIPTION ||
                 (sig.SignatureRenderingMode == iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.GRAPHIC_AND_DESCRIPTION && sig.SignatureGraphic != null))
             {
-                r2 = new iTextSharp.text.Rectangle(0.5f, 1, width / 2 - 0.5f, height);
-                r1 = new iTextSharp.text.Rectangle(width / 2 + 0.25f, 0.5f, width - 0.25f, height - 0.5f);
+                r2 = new iTextSharp.text.Rectangle(SigMargin, 1, width / 2 - SigMargin, height);
+                r1 = new iTextSharp.text.Rectangle(width / 2 + 0.25f, SigMargin, width - 0.25f, height - SigMargin);
                 if (height > width)
                 {
-                    r2 = new iTextSharp.text.Rectangle(0.5f, height / 2 - 1, width - 0.5f, height);
-                    r1 = new iTextSharp.text.Rectangle(0.5f, 0.5f, width - 0.5f, height / 2 - 0.5f);
+                    r2 = new iTextSharp.text.Rectangle(SigMargin, height / 2 - 1, width - SigMargin, height);
+                    r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height / 2 - SigMargin);
                 }
             }
             else if (sig.SignatureRenderingMode == iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
-                r2 = new iTextSharp.text.Rectangle(0.5f, 1, width - 0.5f, height);
+                r2 = new iTextSharp.text.Rectangle(SigMargin, 1, width - SigMargin, height);
             }
             else
             {
-                r1 = new iTextSharp.text.Rectangle(0.5f, 0.5f, width - 0.5f, height * 1 - 0.5f);
+                r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height * 1 - SigMargin);
             }
 
             PdfTemplate n2 = sig.GetLayer(2);
@@ -556,7 +556,7 @@ namespace MPKICrypto
             {
                 iTextSharp.text.pdf.ColumnText ct2 = new iTextSharp.text.pdf.ColumnText(n2);
                 ct2.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
-                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, 0, Element.ALIGN_MIDDLE);
+                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, NoLeading, Element.ALIGN_MIDDLE);
                 iTextSharp.text.Image img = sig.SignatureGraphic;
                 img.ScaleToFit(r2.Width, r2.Height);
                 Paragraph imgParagraph = new Paragraph();
@@ -566,13 +566,13 @@ namespace MPKICrypto
                 imgY = imgY - ((r2.Height - img.ScaledHeight) / 2);
                 if (height > width)
                 {
-                    r1 = new iTextSharp.text.Rectangle(0.5f, 0.5f, width - 0.5f, height / 2 - 0.5f + (r2.Height - img.ScaledHeight));
-                    imgParagraph.Add(new Chunk(img, 0.5f, -img.ScaledHeight + 15, false));
+                    r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height / 2 - SigMargin + (r2.Height - img.ScaledHeight));
+                    imgParagraph.Add(new Chunk(img, SigMargin, -img.ScaledHeight + 15, false));
                 }
                 else
                 {
-                    r1 = new iTextSharp.text.Rectangle((width / 2) + 3 - (r2.Width - img.ScaledWidth), 2, width - 0.5f, height - 0.5f);
-                    imgParagraph.Add(new Chunk(img, 0.5f, imgY, false));
+                    r1 = new iTextSharp.text.Rectangle((width / 2) + 3 - (r2.Width - img.ScaledWidth), 2, width - SigMargin, height - SigMargin);
+                    imgParagraph.Add(new Chunk(img, SigMargin, imgY, false));
                 }
                 ct2.AddElement(imgParagraph);
                 int go = ct2.Go();
@@ -581,7 +581,7 @@ namespace MPKICrypto
             {
                 iTextSharp.text.pdf.ColumnText ct2 = new iTextSharp.text.pdf.ColumnText(n2);
                 ct2.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
-                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, 0, Element.ALIGN_MIDDLE);
+                ct2.SetSimpleColumn(r2.Left, r2.Bottom, r2.Right, r2.Top, NoLeading, Element.ALIGN_MIDDLE);
 
                 iTextSharp.text.Image img = sig.SignatureGraphic;
                 img.ScaleToFit(r2.Width, r2.Height);
@@ -715,7 +715,7 @@ namespace MPKICrypto
                     tsc = null;
                     if (!string.IsNullOrEmpty(strTsaUrl))
                     {
-                        tsc = new TSAClientBouncyCastle(strTsaUrl, null, null, 4096, "SHA256");
+                        tsc = new TSAClientBouncyCastle(strTsaUrl, null, null, 4096, DefaultHashAlgorithm);
                     }
                     // Perform the external signing
                     try
@@ -723,11 +723,11 @@ namespace MPKICrypto
                         IExternalSignature sigSigner = null;
                         if (blnMSSPMode)
                         {
-                            sigSigner = new MSSP_Signature(strPhone, mssp, strMessageToBeDisplayed, signerCert, "SHA256");
+                            sigSigner = new MSSP_Signature(strPhone, mssp, strMessageToBeDisplayed, signerCert, DefaultHashAlgorithm);
                         }
                         else
                         {
-                            sigSigner = new APSignature(strPhone, strMessageToBeDisplayed, signerCert, "SHA256");
+                            sigSigner = new APSignature(strPhone, strMessageToBeDisplayed, signerCert, DefaultHashAlgorithm);
                         }
                         SignExternalPdf(sap, sigSigner, cbc, null, null, tsc, 0, CryptoStandard.CMS);
                     }
@@ -1077,7 +1077,7 @@ namespace MPKICrypto
 
                     if (!string.IsNullOrEmpty(strTsaUrl))
                     {
-                        tsc = new TSAClientBouncyCastle(strTsaUrl, null, null, 4096, "SHA256");
+                        tsc = new TSAClientBouncyCastle(strTsaUrl, null, null, 4096, DefaultHashAlgorithm);
                     }
                     // Perform the external signing
                     try
@@ -1089,11 +1089,11 @@ namespace MPKICrypto
                             {
                                 mssp = new MSSP_API(strAPID, strAPPWD, strAPCertPath, strAPCertPassword);
                             }
-                            sigSigner = new MSSP_Signature(strPhone, mssp, strMessageToBeDisplayed, signerCert, "SHA256");
+                            sigSigner = new MSSP_Signature(strPhone, mssp, strMessageToBeDisplayed, signerCert, DefaultHashAlgorithm);
                         }
                         else
                         {
-                            sigSigner = new APSignature(strPhone, strMessageToBeDisplayed, signerCert, "SHA256");
+                            sigSigner = new APSignature(strPhone, strMessageToBeDisplayed, signerCert, DefaultHashAlgorithm);
                         }
                         IOcspClient ocspClient = new OcspClientBouncyCastle();
                         // The full chain from CheckSigerCert is embedded here, so CheckSigerCert
@@ -1558,11 +1558,11 @@ namespace MPKICrypto
                         IExternalSignatureContainer external = new com.itextpdf.text.pdf.security.ExternalBlankSignatureContainer(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
                         MakeSignature.SignExternalContainer(sap, external, estimateSize);
                         // Calc Hash 1 
-                        byte[] fileHash = DigestAlgorithms.Digest(sap.GetRangeStream(), "SHA256");
+                        byte[] fileHash = DigestAlgorithms.Digest(sap.GetRangeStream(), DefaultHashAlgorithm);
                         // Calc Hash 2
-                        byte[] buf = new PdfPKCS7(null, cbc, "SHA256", false).getAuthenticatedAttributeBytes(fileHash, null, null, CryptoStandard.CMS);
+                        byte[] buf = new PdfPKCS7(null, cbc, DefaultHashAlgorithm, false).getAuthenticatedAttributeBytes(fileHash, null, null, CryptoStandard.CMS);
                         // Calc VC
-                        DerObjectIdentifier oid = new DerObjectIdentifier(DigestAlgorithms.GetAllowedDigests("SHA256"));
+                        DerObjectIdentifier oid = new DerObjectIdentifier(DigestAlgorithms.GetAllowedDigests(DefaultHashAlgorithm));
                         Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier algID = new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(oid, DerNull.Instance);
                         IDigest digester = DigestUtilities.GetDigest(oid);
                         byte[] digest = new byte[digester.GetDigestSize()];
@@ -1571,7 +1571,7 @@ namespace MPKICrypto
                         // The code is computed over the DER DigestInfo (SHA-256 algorithm id plus
                         // the digest of the signed attributes), so the signer can match it against
                         // the request shown on the device.
-                        string vc = MSSP_Signature.calculateVC(new Org.BouncyCastle.Asn1.X509.DigestInfo(algID, digest).GetDerEncoded(), 6);
+                        string vc = MSSP_Signature.calculateVC(new Org.BouncyCastle.Asn1.X509.DigestInfo(algID, digest).GetDerEncoded(), ValidationCodeLength);
                         vi = new ValidationInfo { ValicationCode = vc, FieldName = name, Digest = fileHash,
                             SecondDigest = buf, FileName = pdfInputPath, TempFileName = pdfOutputPath, SignerCert = signerCert.RawData };
                     }
@@ -1681,7 +1681,7 @@ namespace MPKICrypto
                 IRandomAccessSource readerIrasSign = readerSign.SafeFile.CreateSourceView();
                 Stream rg;
                 rg = new RASInputStream(new RandomAccessSourceFactory().CreateRanged(readerIrasSign, gaps));
-                PdfPKCS7 sgn = new PdfPKCS7(null, cbc, "SHA256", false);
+                PdfPKCS7 sgn = new PdfPKCS7(null, cbc, DefaultHashAlgorithm, false);
                 IExternalSignature sigSigner = null;
                 if (blnMSSPMode)
                 {
@@ -1689,16 +1689,16 @@ namespace MPKICrypto
                     {
                         mssp = new MSSP_API(strAPID, strAPPWD, strAPCertPath, strAPCertPassword);
                     }
-                    sigSigner = new MSSP_Signature(strPhone, mssp, strMessageToBeDisplayed, signerCert, "SHA256");
+                    sigSigner = new MSSP_Signature(strPhone, mssp, strMessageToBeDisplayed, signerCert, DefaultHashAlgorithm);
                 }
                 else
                 {
-                    sigSigner = new APSignature(strPhone, strMessageToBeDisplayed, signerCert, "SHA256");
+                    sigSigner = new APSignature(strPhone, strMessageToBeDisplayed, signerCert, DefaultHashAlgorithm);
                 }
                 ITSAClient tsc = null;
                 if (!string.IsNullOrEmpty(strTsaUrl))
                 {
-                    tsc = new TSAClientBouncyCastle(strTsaUrl, null, null, 4096, "SHA256");
+                    tsc = new TSAClientBouncyCastle(strTsaUrl, null, null, 4096, DefaultHashAlgorithm);
                 }
                 // The second digest from CalculateVC is what gets signed, so the document bytes
                 // must not change between the two steps or the signature will not match.
