@@ -45,9 +45,9 @@ namespace MPKISignService
 
             byte[] signatureValue = null;
             byte[] hashValue = null;
-            byte[] tbsToHash = null;
+            byte[] toBeSigned = null;
 
-            Pkcs1Response otCmsSignedData;
+            Pkcs1Response response;
             try
             {
                 #region Kiem tra tham so
@@ -107,7 +107,7 @@ namespace MPKISignService
                     // makes the DerObjectIdentifier constructor fail, and that failure is reported
                     // as code 506.
                     DerObjectIdentifier algId = new DerObjectIdentifier(iTextSharp.text.pdf.security.DigestAlgorithms.GetAllowedDigests(hashAlgorithm));
-                    AlgorithmIdentifier hasher = new AlgorithmIdentifier(algId, DerNull.Instance);
+                    AlgorithmIdentifier digestAlgorithm = new AlgorithmIdentifier(algId, DerNull.Instance);
                     Org.BouncyCastle.Crypto.IDigest digest = Org.BouncyCastle.Security.DigestUtilities.GetDigest(algId);
                     // The buffer size comes from the digest itself, for example 32 bytes for
                     // SHA-256.
@@ -117,7 +117,7 @@ namespace MPKISignService
 
                     // The PKCS#1 v1.5 signing input is DigestInfo(algorithm, hash) rather than the
                     // bare hash, so the signer is given the full DER encoding.
-                    tbsToHash = (new DigestInfo(hasher, hashValue)).GetDerEncoded();
+                    toBeSigned = (new DigestInfo(digestAlgorithm, hashValue)).GetDerEncoded();
                 }
                 catch (Exception ex)
                 {
@@ -162,7 +162,7 @@ namespace MPKISignService
                         // Any failure from the signer, including GetCertException, is rewrapped as
                         // SignatureException. Because code is already 511 or 512 here, the
                         // fallback codes 514 and 515 never apply to these failures.
-                        signatureValue = signer.Sign(phone, messageToBeDisplayed, tbsToHash);
+                        signatureValue = signer.Sign(phone, messageToBeDisplayed, toBeSigned);
                         app_log.Info("Ký số thành công.");
                     }
                     catch (Exception ex)
@@ -177,7 +177,7 @@ namespace MPKISignService
                     {
                         signer = new AP_API();
 
-                        signatureValue = signer.Sign(phone, messageToBeDisplayed, tbsToHash);
+                        signatureValue = signer.Sign(phone, messageToBeDisplayed, toBeSigned);
                         app_log.Info("Ký số thành công.");
                     }
                     catch (Exception ex)
@@ -216,13 +216,13 @@ namespace MPKISignService
                 app_log.Error(mssg, ex);
             }
 
-            otCmsSignedData = new Pkcs1Response { Code = code, Message = mssg };
+            response = new Pkcs1Response { Code = code, Message = mssg };
             // Signature stays null on failure. It is left out only when no signature bytes were
             // returned, so a failure leaves the field null in the JSON output.
-            if (signatureValue != null) otCmsSignedData.Signature = Convert.ToBase64String(signatureValue);
+            if (signatureValue != null) response.Signature = Convert.ToBase64String(signatureValue);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            return serializer.Serialize(otCmsSignedData);
+            return serializer.Serialize(response);
         }
 
 		/// <summary>
@@ -240,7 +240,7 @@ namespace MPKISignService
             int code = 0;
             byte[] signatureValue = null;
 
-            Pkcs1Response otCmsSignedData;
+            Pkcs1Response response;
             try
             {
                 #region Kiem tra tham so
@@ -363,11 +363,11 @@ namespace MPKISignService
                 app_log.Error(mssg, ex);
             }
             
-            otCmsSignedData = new Pkcs1Response { Code = code, Message = mssg };
-            if (signatureValue != null) otCmsSignedData.Signature = Convert.ToBase64String(signatureValue);
+            response = new Pkcs1Response { Code = code, Message = mssg };
+            if (signatureValue != null) response.Signature = Convert.ToBase64String(signatureValue);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            return serializer.Serialize(otCmsSignedData);
+            return serializer.Serialize(response);
         }
     }
 }

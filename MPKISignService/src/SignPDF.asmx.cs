@@ -57,8 +57,8 @@ namespace MPKISignService
                 string APcertPassword = WebConfigurationManager.AppSettings["AP_CERT_PWD"];
                 string APfullId = WebConfigurationManager.AppSettings["AP_ID"];
                 string APpwd = WebConfigurationManager.AppSettings["AP_ID_PWD"];
-                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
-                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
+                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
+                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
 
                 var file = GetCertFilePath(phone);
                 log.Info("Set cert file name: " + file);
@@ -90,10 +90,10 @@ namespace MPKISignService
                         throw new Exception("Chưa cấu hình mật khẩu truy cập MSSP");
                     if (certBuff == null)
                     {
-                        MSSP_API _su = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
+                        MSSP_API mssp = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
                         try
                         {
-                            certBuff = _su.GetCert(phone);
+                            certBuff = mssp.GetCert(phone);
                             log.Info(string.Format("Get cert from MSSP, phone={0}", phone));
 
                             File.WriteAllBytes(file, certBuff);
@@ -152,8 +152,8 @@ namespace MPKISignService
 
                 signer.Cert = new X509Certificate2(certBuff);
 
-                signer.AllowOnlineCheckingCert = OCSPmode == "1";
-                signer.AllowCheckingCertViaOCSP = CRLmode == "1";
+                signer.AllowOnlineCheckingCert = CRLmode == "1";
+                signer.AllowCheckingCertViaOCSP = OCSPmode == "1";
 
                 if (!String.IsNullOrEmpty(mssp_mode) && mssp_mode != "0")
                 {
@@ -253,8 +253,8 @@ namespace MPKISignService
                 string APcertPassword = WebConfigurationManager.AppSettings["AP_CERT_PWD"];
                 string APfullId = WebConfigurationManager.AppSettings["AP_ID"];
                 string APpwd = WebConfigurationManager.AppSettings["AP_ID_PWD"];
-                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
-                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
+                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
+                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
 
                 var file = GetCertFilePath(phone);
                 log.Info("Set cert file name: " + file);
@@ -286,10 +286,10 @@ namespace MPKISignService
                         throw new Exception("Chưa cấu hình mật khẩu truy cập MSSP");
                     if (certBuff == null)
                     {
-                        MSSP_API _su = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
+                        MSSP_API mssp = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
                         try
                         {
-                            certBuff = _su.GetCert(phone);
+                            certBuff = mssp.GetCert(phone);
                             log.Info(string.Format("Get cert from MSSP, phone={0}", phone));
 
                             File.WriteAllBytes(file, certBuff);
@@ -350,8 +350,8 @@ namespace MPKISignService
 
                 signer.Cert = new X509Certificate2(certBuff);
 
-                signer.AllowOnlineCheckingCert = OCSPmode == "1";
-                signer.AllowCheckingCertViaOCSP = CRLmode == "1";
+                signer.AllowOnlineCheckingCert = CRLmode == "1";
+                signer.AllowCheckingCertViaOCSP = OCSPmode == "1";
 
                 if (!String.IsNullOrEmpty(mssp_mode) && mssp_mode != "0")
                 {
@@ -599,8 +599,8 @@ namespace MPKISignService
                 string APcertPassword = WebConfigurationManager.AppSettings["AP_CERT_PWD"];
                 string APfullId = WebConfigurationManager.AppSettings["AP_ID"];
                 string APpwd = WebConfigurationManager.AppSettings["AP_ID_PWD"];
-                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
-                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
+                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
+                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
 
                 var file = GetCertFilePath(phone);
                 log.Info("Set cert file name: " + file);
@@ -632,10 +632,10 @@ namespace MPKISignService
                         throw new Exception("Chưa cấu hình mật khẩu truy cập MSSP");
                     if (certBuff == null)
                     {
-                        MSSP_API _su = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
+                        MSSP_API mssp = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
                         try
                         {
-                            certBuff = _su.GetCert(phone);
+                            certBuff = mssp.GetCert(phone);
                             log.Info(string.Format("Get cert from MSSP, phone={0}", phone));
 
                             File.WriteAllBytes(file, certBuff);
@@ -693,8 +693,8 @@ namespace MPKISignService
 
                 signer.Cert = new X509Certificate2(certBuff);
 
-                signer.AllowOnlineCheckingCert = OCSPmode == "1";
-                signer.AllowCheckingCertViaOCSP = CRLmode == "1";
+                signer.AllowOnlineCheckingCert = CRLmode == "1";
+                signer.AllowCheckingCertViaOCSP = OCSPmode == "1";
 
                 if (!String.IsNullOrEmpty(mssp_mode) && mssp_mode != "0")
                 {
@@ -887,10 +887,10 @@ namespace MPKISignService
                     if (String.IsNullOrEmpty(APpwd))
                         throw new Exception("Chưa cấu hình mật khẩu truy cập MSSP");
                     
-                    MSSP_API _su = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
+                    MSSP_API mssp = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
                     try
                     {
-                        filecertBuff = _su.GetCert(phone);
+                        filecertBuff = mssp.GetCert(phone);
                         log.Info(string.Format("Get cert from MSSP, phone={0}", phone));
 
                     }
@@ -964,8 +964,8 @@ namespace MPKISignService
                 string APcertPassword = WebConfigurationManager.AppSettings["AP_CERT_PWD"];
                 string APfullId = WebConfigurationManager.AppSettings["AP_ID"];
                 string APpwd = WebConfigurationManager.AppSettings["AP_ID_PWD"];
-                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
-                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
+                string CRLmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_CRL"];
+                string OCSPmode = WebConfigurationManager.AppSettings["REVOCATION_CHECKING_OCSP"];
 
                 var file = GetCertFilePath(phone);
                 log.Info("Set cert file name: " + file);
@@ -997,10 +997,10 @@ namespace MPKISignService
                         throw new Exception("Chưa cấu hình mật khẩu truy cập MSSP");
                     if (certBuff == null)
                     {
-                        MSSP_API _su = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
+                        MSSP_API mssp = new MSSP_API(APfullId, APpwd, APcertPath, APcertPassword);
                         try
                         {
-                            certBuff = _su.GetCert(phone);
+                            certBuff = mssp.GetCert(phone);
                             log.Info(string.Format("Get cert from MSSP, phone={0}", phone));
 
                             File.WriteAllBytes(file, certBuff);
@@ -1058,8 +1058,8 @@ namespace MPKISignService
 
                 signer.Cert = new X509Certificate2(certBuff);
 
-                signer.AllowOnlineCheckingCert = OCSPmode == "1";
-                signer.AllowCheckingCertViaOCSP = CRLmode == "1";
+                signer.AllowOnlineCheckingCert = CRLmode == "1";
+                signer.AllowCheckingCertViaOCSP = OCSPmode == "1";
 
                 if (!String.IsNullOrEmpty(mssp_mode) && mssp_mode != "0")
                 {

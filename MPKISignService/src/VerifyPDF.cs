@@ -370,13 +370,13 @@ namespace MPKISignService
                     // status 2 even when others are only insufficient, then any insufficient gives
                     // 1, otherwise 0. With three signatures rated 0, 1 and 2 the document is 2.
                     bool atLeastOneInvalid = false;
-                    bool atLEastOneInsufficient = false;
+                    bool atLeastOneInsufficient = false;
                     foreach (var si in result.SignatureDetails)
                     {
                         if (si.ValidationStatus.Status == 2)
                             atLeastOneInvalid = true;
                         else if (si.ValidationStatus.Status == 1)
-                            atLEastOneInsufficient = true;
+                            atLeastOneInsufficient = true;
                     }
 
                     if (atLeastOneInvalid)
@@ -387,7 +387,7 @@ namespace MPKISignService
                             Description = "Ít nhất một chữ ký số  trên tài liệu không hợp lệ"
                         };
                     }
-                    else if (atLEastOneInsufficient)
+                    else if (atLeastOneInsufficient)
                     {
                         result.DocumentStatus = new StatusDescription
                         {

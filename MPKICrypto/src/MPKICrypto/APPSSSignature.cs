@@ -29,7 +29,7 @@ namespace MPKICrypto
             // iTextSharp takes the bare key algorithm name for the signature algorithm entry.
             encryptionName = "RSA";
         }
-        private static bool CustomXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        private static bool CustomCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
             return true;
         }

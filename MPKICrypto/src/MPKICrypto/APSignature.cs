@@ -31,7 +31,7 @@ namespace MPKICrypto
             digestName = DigestAlgorithms.GetDigest(DigestAlgorithms.GetAllowedDigests(hashAlgorithm));
             encryptionName = "RSA";
         }
-        private static bool CustomXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        private static bool CustomCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
             return true;
         }
@@ -41,10 +41,10 @@ namespace MPKICrypto
             // the DigestInfo algorithm field.
             DerObjectIdentifier objectIdentifier = new DerObjectIdentifier(DigestAlgorithms.GetAllowedDigests(digestName));
             AlgorithmIdentifier algorithmIdentifier = new AlgorithmIdentifier(objectIdentifier, DerNull.Instance);
-            IDigest h_a = DigestUtilities.GetDigest(objectIdentifier);
-            Byte[] hash = new byte[h_a.GetDigestSize()];
-            h_a.BlockUpdate(message, 0, message.Length);
-            var number_len = h_a.DoFinal(hash, 0);
+            IDigest digest = DigestUtilities.GetDigest(objectIdentifier);
+            Byte[] hash = new byte[digest.GetDigestSize()];
+            digest.BlockUpdate(message, 0, message.Length);
+            var number_len = digest.DoFinal(hash, 0);
             // The DER-encoded DigestInfo is what a PKCS#1 v1.5 signature wraps, so the service
             // must sign these bytes as given without hashing them again.
             DigestInfo digestInfo = new DigestInfo(algorithmIdentifier, hash);

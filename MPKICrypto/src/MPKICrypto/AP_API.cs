@@ -13,7 +13,7 @@ namespace MPKICrypto
         /// <summary>
         /// Accepts a server certificate only when normal chain and name validation found no errors.
         /// </summary>
-        private static bool CustomXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        private static bool CustomCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
             return error == SslPolicyErrors.None;
         }
@@ -25,7 +25,7 @@ namespace MPKICrypto
             System.Net.ServicePointManager.Expect100Continue = false;
             // Adds another handler on every call and never removes it, so the callback list grows
             // with each request.
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(CustomXertificateValidation);
+            System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(CustomCertificateValidation);
 
             VELTARA.APService.APWS webservice = new VELTARA.APService.APWS();
             webservice.UseDefaultCredentials = true;
@@ -46,7 +46,7 @@ namespace MPKICrypto
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.Expect100Continue = false;
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(CustomXertificateValidation);
+            System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(CustomCertificateValidation);
 
             VELTARA.APService.APWS webservice = new VELTARA.APService.APWS();
             webservice.UseDefaultCredentials = true;
@@ -66,7 +66,7 @@ namespace MPKICrypto
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.Expect100Continue = false;
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(CustomXertificateValidation);
+            System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(CustomCertificateValidation);
 
             VELTARA.APService.APWS webservice = new VELTARA.APService.APWS();
             webservice.UseDefaultCredentials = true;

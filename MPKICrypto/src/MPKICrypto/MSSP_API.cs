@@ -58,7 +58,7 @@ namespace MPKICrypto
         /// <summary>
         /// Signature format URI used by <see cref="SignPSS"/>.
         /// </summary>
-        private String signatureFomat = @"http://uri.etsi.org/TS102204/v1.1.2#authenticateOnlySig";
+        private String signatureFormat = @"http://uri.etsi.org/TS102204/v1.1.2#authenticateOnlySig";
 
         /// <summary>
         /// Creates the API client, loading the client certificate from a P12 file.
@@ -134,23 +134,23 @@ namespace MPKICrypto
             mssSignatureReqObj.AP_Info = aPInfoObj;
             // MSSP_Info
             VELTARA.MSS.MessageAbstractTypeMSSP_Info mssp_InfoObj = new VELTARA.MSS.MessageAbstractTypeMSSP_Info();
-            VELTARA.MSS.MeshMemberType meshMemberObj_1 = new VELTARA.MSS.MeshMemberType();
+            VELTARA.MSS.MeshMemberType meshMemberObj = new VELTARA.MSS.MeshMemberType();
             // The MSSP identifier is an empty string unless set elsewhere, and it is sent as is.
-            meshMemberObj_1.URI = this.mspID;
-            mssp_InfoObj.MSSP_ID = meshMemberObj_1;
+            meshMemberObj.URI = this.mspID;
+            mssp_InfoObj.MSSP_ID = meshMemberObj;
             mssSignatureReqObj.MSSP_Info = mssp_InfoObj;
             // MobileUser
             VELTARA.MSS.MobileUserType mobileUserObj = new VELTARA.MSS.MobileUserType();
             mobileUserObj.MSISDN = phoneNumber;
             mssSignatureReqObj.MobileUser = mobileUserObj;
             // DataToBeSigned
-            VELTARA.MSS.DataType dTbSigend = new VELTARA.MSS.DataType();
-            dTbSigend.MimeType = "text/plain";
-            dTbSigend.Encoding = "UTF-8";
+            VELTARA.MSS.DataType dataToBeSigned = new VELTARA.MSS.DataType();
+            dataToBeSigned.MimeType = "text/plain";
+            dataToBeSigned.Encoding = "UTF-8";
             // The data to be signed is sent as Base64 of the raw bytes even though the MIME type
             // says plain UTF-8 text.
-            dTbSigend.Value = Convert.ToBase64String(messageDataBytes);
-            mssSignatureReqObj.DataToBeSigned = dTbSigend;
+            dataToBeSigned.Value = Convert.ToBase64String(messageDataBytes);
+            mssSignatureReqObj.DataToBeSigned = dataToBeSigned;
             // DataToBeDisplayed
             if (messageToBeDisplayed_ != null)
             {
@@ -243,7 +243,7 @@ namespace MPKICrypto
             string messageToBeDisplayed_ = messageToBeDisplayed;
             String profileType = "http://uri.etsi.org/TS102204/v1.1.2#";
             // Unlike Sign, this requests the authenticate-only signature format.
-            String formatMss = this.signatureFomat;
+            String formatMss = this.signatureFormat;
             VELTARA.MSS.MessagingModeType MessagingMode = VELTARA.MSS.MessagingModeType.synch;
 
             //build MSS_SignatureReq object
@@ -367,9 +367,9 @@ namespace MPKICrypto
             mssRegObj.AP_Info = aPInfoObj;
             // MSSP_Info
             VELTARA.MSS.MessageAbstractTypeMSSP_Info mssp_InfoObj = new VELTARA.MSS.MessageAbstractTypeMSSP_Info();
-            VELTARA.MSS.MeshMemberType meshMemberObj_1 = new VELTARA.MSS.MeshMemberType();
-            meshMemberObj_1.URI = this.mspID;
-            mssp_InfoObj.MSSP_ID = meshMemberObj_1;
+            VELTARA.MSS.MeshMemberType meshMemberObj = new VELTARA.MSS.MeshMemberType();
+            meshMemberObj.URI = this.mspID;
+            mssp_InfoObj.MSSP_ID = meshMemberObj;
             mssRegObj.MSSP_Info = mssp_InfoObj;
             // MobileUser
             VELTARA.MSS.MobileUserType mobileUserObj = new VELTARA.MSS.MobileUserType();
@@ -377,15 +377,15 @@ namespace MPKICrypto
             mssRegObj.MobileUser = mobileUserObj;
             #endregion
 
-            VELTARA.MSS.MSS_RegistrationBinding signatureBinding = new VELTARA.MSS.MSS_RegistrationBinding
+            VELTARA.MSS.MSS_RegistrationBinding registrationBinding = new VELTARA.MSS.MSS_RegistrationBinding
                                                                     {
                                                                         Url = this.urlRegistrationService,
                                                                         UseDefaultCredentials = true
                                                                     };
             // The registration call is authenticated with the same client certificate as signing.
-            int index = signatureBinding.ClientCertificates.Add(this.certificate);
+            int index = registrationBinding.ClientCertificates.Add(this.certificate);
 
-            VELTARA.MSS.MSS_RegistrationRespType mssRegRespObj = signatureBinding.MSS_Registration(mssRegObj);
+            VELTARA.MSS.MSS_RegistrationRespType mssRegRespObj = registrationBinding.MSS_Registration(mssRegObj);
             // The status code is parsed but not compared; a non-numeric value throws.
             long mssSignatureStatusCode = long.Parse(mssRegRespObj.Status.StatusCode.Value);
 

@@ -114,16 +114,16 @@ namespace MPKICrypto
             // The input is hashed again with SHA-256 whatever digest produced it; a null input
             // throws here.
             Sha256Digest digest = new Sha256Digest();
-            byte[] out_x = new byte[digest.GetDigestSize()];   
+            byte[] hash = new byte[digest.GetDigestSize()];   
             digest.BlockUpdate(documentHash, 0, documentHash.Length);
-            int re = digest.DoFinal(out_x, 0);
+            int re = digest.DoFinal(hash, 0);
             int suffixLen = 2;
-            int lastPosition = out_x.Length - suffixLen;
+            int lastPosition = hash.Length - suffixLen;
             // BitConverter uses machine byte order, so on little-endian hardware bytes 0x12, 0x34
             // give 0x3412.
-            short num = System.BitConverter.ToInt16(new byte[] { out_x[lastPosition], out_x[lastPosition + 1] }, 0);
+            short num = System.BitConverter.ToInt16(new byte[] { hash[lastPosition], hash[lastPosition + 1] }, 0);
 
-            short num2 = System.BitConverter.ToInt16(new byte[] { out_x[0], out_x[1] }, 0);
+            short num2 = System.BitConverter.ToInt16(new byte[] { hash[0], hash[1] }, 0);
 
             // The mask turns the signed short into 0 to 65535, so negative values do not add a
             // minus sign.

@@ -269,11 +269,11 @@ namespace MPKICrypto
         }
 
         /// <summary>
-        /// The date shown is the given prefix when one is passed, otherwise the local time now in
-        /// dd/MM/yyyy HH:mm:ss. Without labels the prefix is ignored and the current time is always
-        /// used.
+        /// The date shown is the given signing time when one is passed, otherwise the local time now
+        /// in dd/MM/yyyy HH:mm:ss. Without labels the given time is ignored and the current time is
+        /// always used.
         /// </summary>
-        private string GetSignerInfo(string strReasonPrefix = "")
+        private string GetSignerInfo(string strSigningTime = "")
         {
             CertInfo cert = new CertInfo(signerCert);
             StringBuilder sb = new StringBuilder();
@@ -281,7 +281,7 @@ namespace MPKICrypto
             string email = cert.Email;
             // When OU is empty, only O is shown; otherwise the form is OU/O.
             string organization = string.IsNullOrEmpty(cert.OU) ? cert.O : cert.OU + "/" + cert.O;
-            string signingTime = !string.IsNullOrEmpty(strReasonPrefix) ? strReasonPrefix : DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
+            string signingTime = !string.IsNullOrEmpty(strSigningTime) ? strSigningTime : DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             if (blnShowLabel)
             {
                 sb.Append("\nKý bởi: " + name);
@@ -329,13 +329,13 @@ namespace MPKICrypto
             return sb.ToString();
         }        
 
-        private string GetSignerInfo1(string strReasonPrefix="")
+        private string GetSampleSignerInfo(string strSigningTime="")
         {            
             StringBuilder sb = new StringBuilder();
             string name = "Nguyễn Văn A";
             string email = "anv@norlelio.example";
             string organization = "NORLELIO-DRAVOFEN-Ban 1";
-            string signingTime = !string.IsNullOrEmpty(strReasonPrefix) ? strReasonPrefix : DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
+            string signingTime = !string.IsNullOrEmpty(strSigningTime) ? strSigningTime : DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             if (blnShowLabel)
             {
                 sb.Append("\nKý bởi: " + name);
@@ -507,7 +507,7 @@ namespace MPKICrypto
         /// instead of fitting. It recreates the layer 2 font from the embedded Times resource,
         /// italic when intFontStyle is nonzero.
         /// </summary>
-        private void SetSigPositionRepeat(PdfSignatureAppearance sig, iTextSharp.text.Rectangle rect, float fontSize, int intFontStyle = 0, int rotation = 0)
+        private void SetSigPositionWithFontSize(PdfSignatureAppearance sig, iTextSharp.text.Rectangle rect, float fontSize, int intFontStyle = 0, int rotation = 0)
         {
             iTextSharp.text.Rectangle r1 = null;
             iTextSharp.text.Rectangle r2 = null;
@@ -710,7 +710,7 @@ namespace MPKICrypto
                     }
                     else
                     {
-                        SetSigPositionRepeat(sap, rect, intFontSize, intFontStyle, rotation);
+                        SetSigPositionWithFontSize(sap, rect, intFontSize, intFontStyle, rotation);
                     }
                     tsc = null;
                     if (!string.IsNullOrEmpty(strTsaUrl))
@@ -747,7 +747,7 @@ namespace MPKICrypto
                     }
                 }
             }
-            catch (Exception kk)
+            catch (Exception ex)
             {
                 if (fout != null)
                 {
@@ -763,9 +763,9 @@ namespace MPKICrypto
                     }
                     catch { }
                 }
-                // throw kk rethrows the same exception object but restarts its stack trace at this
+                // throw ex rethrows the same exception object but restarts its stack trace at this
                 // line.
-                throw kk;
+                throw ex;
             }
             finally
             {
@@ -916,48 +916,48 @@ namespace MPKICrypto
         // locate the signature box
         void calcSigApproveLoc()
         {
-            int _PosN = 0;
+            int noDateLabel = 0;
             if (string.IsNullOrEmpty(strSignerName))
             {
                 throw new ArgumentException("Tên người ký không được để trống");
             }
-            List<TextPosition> items2 = PdfUtil.LocateText(pdfInputPath, "Ngày ký");
-            List<TextPosition> items = PdfUtil.LocateText(pdfInputPath, strSignerName);
-            if (items.Count == 0)
+            List<TextPosition> dateItems = PdfUtil.LocateText(pdfInputPath, "Ngày ký");
+            List<TextPosition> nameItems = PdfUtil.LocateText(pdfInputPath, strSignerName);
+            if (nameItems.Count == 0)
             {
                 throw new SignatureException("Không tìm thấy vị trí hiển thị chữ ký");
             }
-            if (items2.Count == 0)
+            if (dateItems.Count == 0)
             {
-                _PosN = 1;
+                noDateLabel = 1;
             }
             bool blnFound = false;
-            // The loop does not break, so the values left at the end come from items[0], the first
-            // match that passes the page filter.
-            for (int i = items.Count - 1; i >= 0; i--) // up to down
+            // The loop does not break, so the values left at the end come from nameItems[0], the
+            // first match that passes the page filter.
+            for (int i = nameItems.Count - 1; i >= 0; i--) // up to down
             {
-                TextPosition p = items[i];
-                if (_PosN == 0)
+                TextPosition p = nameItems[i];
+                if (noDateLabel == 0)
                 {
-                    if (p.Page != items2[0].Page)                    
+                    if (p.Page != dateItems[0].Page)                    
                         continue;                    
                 }
                 System.util.RectangleJ loc = p.Locations[0];
                 for (int j = p.Locations.Count - 1; j >= 0; j--)
                 {
-                    System.util.RectangleJ ls1 = p.Locations[j];
-                    if (_PosN == 0)
+                    System.util.RectangleJ candidate = p.Locations[j];
+                    if (noDateLabel == 0)
                     {
-                        if (ls1.X < 200)
+                        if (candidate.X < 200)
                             continue;
-                        if (ls1.Y >= items2[0].Locations[0].Y)
+                        if (candidate.Y >= dateItems[0].Locations[0].Y)
                             continue;
-                        loc = ls1;
+                        loc = candidate;
                         break;
                     }
                     else
                     {
-                        loc = ls1;
+                        loc = candidate;
                         break;
                     }                    
                 }
@@ -1071,7 +1071,7 @@ namespace MPKICrypto
                     }
                     else
                     {
-                        SetSigPositionRepeat(sap, rect, intFontSize, intFontStyle, 0);
+                        SetSigPositionWithFontSize(sap, rect, intFontSize, intFontStyle, 0);
                     }
                     tsc = null;
 
@@ -1114,7 +1114,7 @@ namespace MPKICrypto
                     }
                 }
             }
-            catch (Exception kk)
+            catch (Exception ex)
             {
                 if (fout != null)
                 {
@@ -1128,7 +1128,7 @@ namespace MPKICrypto
                     }
                     catch { }
                 }
-                throw kk;
+                throw ex;
             }
             finally
             {
@@ -1349,7 +1349,7 @@ namespace MPKICrypto
                     }
                     bool hasSignatures = readerSign.AcroFields.GetSignatureNames().Count > 0;
                     PdfStamper stamper = PdfStamper.CreateSignature(readerSign, fout, '\0', null, true);
-                    string desc = GetSignerInfo1("");
+                    string desc = GetSampleSignerInfo("");
                     PdfSignatureAppearance sap = stamper.SignatureAppearance;
                     sap.SetVisibleSignature(new iTextSharp.text.Rectangle(intSigPositionX, intSigPositionY, intSigPositionX + intSigWidth, intSigPositionY + intSigHeight), pageNumber, sap.GetNewSigName());
                     sap.SignatureRenderingMode = sigAppearance;
@@ -1383,7 +1383,7 @@ namespace MPKICrypto
                     }
                     else
                     {
-                        SetSigPositionRepeat(sap, rect, intFontSize, intFontStyle, 0);
+                        SetSigPositionWithFontSize(sap, rect, intFontSize, intFontStyle, 0);
                     }
                     // empty signature                     
                     try
@@ -1542,7 +1542,7 @@ namespace MPKICrypto
                     }
                     else
                     {
-                        SetSigPositionRepeat(sap, rect, intFontSize, intFontStyle, 0);
+                        SetSigPositionWithFontSize(sap, rect, intFontSize, intFontStyle, 0);
                     }                   
                     try
                     {
@@ -1587,7 +1587,7 @@ namespace MPKICrypto
                 }
 
             }
-            catch (Exception kk)
+            catch (Exception ex)
             {
                 if (fout != null)
                 {
@@ -1601,7 +1601,7 @@ namespace MPKICrypto
                     }
                     catch { }
                 }
-                throw kk;
+                throw ex;
             }
             finally
             {
@@ -1746,7 +1746,7 @@ namespace MPKICrypto
                     File.Move(outputPath, pdfOutputPath);
                 }
             }
-            catch (Exception kk)
+            catch (Exception ex)
             {
                 if (fout != null)
                 {
@@ -1760,7 +1760,7 @@ namespace MPKICrypto
                     }
                     catch { }
                 }
-                throw kk;
+                throw ex;
             }
             finally
             {
