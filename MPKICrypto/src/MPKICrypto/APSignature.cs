@@ -44,7 +44,7 @@ namespace MPKICrypto
             IDigest digest = DigestUtilities.GetDigest(objectIdentifier);
             Byte[] hash = new byte[digest.GetDigestSize()];
             digest.BlockUpdate(message, 0, message.Length);
-            var number_len = digest.DoFinal(hash, 0);
+            digest.DoFinal(hash, 0);
             // The DER-encoded DigestInfo is what a PKCS#1 v1.5 signature wraps, so the service
             // must sign these bytes as given without hashing them again.
             DigestInfo digestInfo = new DigestInfo(algorithmIdentifier, hash);

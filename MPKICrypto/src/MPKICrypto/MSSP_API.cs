@@ -109,10 +109,6 @@ namespace MPKICrypto
         {
             // Every request carries a transaction id of its own, as the service requires.
             String transactionId = "PDF-" + Guid.NewGuid().ToString("N");
-            String transactionId_ = transactionId;
-            String phoneNumber = phone;
-            byte[] messageDataBytes = message;
-            String messageToBeDisplayed_ = messageToBeDisplayed;
             String profileType = "http://uri.etsi.org/TS102204/v1.1.2#";
 
             // The binding type is sent as the signature format, so the request asks for a PKCS7
@@ -129,7 +125,7 @@ namespace MPKICrypto
             VELTARA.MSS.MessageAbstractTypeAP_Info aPInfoObj = new VELTARA.MSS.MessageAbstractTypeAP_Info();
             aPInfoObj.AP_ID = this.apID;						//받은 아이디
             aPInfoObj.AP_PWD = this.apPwd;				//받은 비밀번호
-            aPInfoObj.AP_TransID = transactionId_;
+            aPInfoObj.AP_TransID = transactionId;
             aPInfoObj.Instant = DateTime.Now;
             mssSignatureReqObj.AP_Info = aPInfoObj;
             // MSSP_Info
@@ -141,7 +137,7 @@ namespace MPKICrypto
             mssSignatureReqObj.MSSP_Info = mssp_InfoObj;
             // MobileUser
             VELTARA.MSS.MobileUserType mobileUserObj = new VELTARA.MSS.MobileUserType();
-            mobileUserObj.MSISDN = phoneNumber;
+            mobileUserObj.MSISDN = phone;
             mssSignatureReqObj.MobileUser = mobileUserObj;
             // DataToBeSigned
             VELTARA.MSS.DataType dataToBeSigned = new VELTARA.MSS.DataType();
@@ -149,15 +145,15 @@ namespace MPKICrypto
             dataToBeSigned.Encoding = "UTF-8";
             // The data to be signed is sent as Base64 of the raw bytes even though the MIME type
             // says plain UTF-8 text.
-            dataToBeSigned.Value = Convert.ToBase64String(messageDataBytes);
+            dataToBeSigned.Value = Convert.ToBase64String(message);
             mssSignatureReqObj.DataToBeSigned = dataToBeSigned;
             // DataToBeDisplayed
-            if (messageToBeDisplayed_ != null)
+            if (messageToBeDisplayed != null)
             {
                 VELTARA.MSS.DataType dtDisplay = new VELTARA.MSS.DataType();
                 dtDisplay.MimeType = "text/plain";
                 dtDisplay.Encoding = "UTF-8";
-                dtDisplay.Value = messageToBeDisplayed_;
+                dtDisplay.Value = messageToBeDisplayed;
                 mssSignatureReqObj.DataToBeDisplayed = dtDisplay;
             }
             // SignatureProfile
@@ -209,7 +205,7 @@ namespace MPKICrypto
                                                                     };
             // The client certificate authenticates the application provider over TLS; a null
             // certificate is only caught when the call is made.
-            int index = signatureBinding.ClientCertificates.Add(this.certificate);
+            signatureBinding.ClientCertificates.Add(this.certificate);
 
 
             // Perform the Sign
@@ -237,10 +233,6 @@ namespace MPKICrypto
             #region setMSS_SignatureReqParameter
             // Same id scheme as Sign: a new id for every request.
             String transactionId = "PDF-" + Guid.NewGuid().ToString("N");
-            String transactionId_ = transactionId;
-            String phoneNumber = phone;
-            byte[] messageDataBytes = message;
-            string messageToBeDisplayed_ = messageToBeDisplayed;
             String profileType = "http://uri.etsi.org/TS102204/v1.1.2#";
             // Unlike Sign, this requests the authenticate-only signature format.
             String formatMss = this.signatureFormat;
@@ -256,7 +248,7 @@ namespace MPKICrypto
                                                         {
                                                             AP_ID = this.apID, //받은 아이디
                                                             AP_PWD = this.apPwd, //받은 비밀번호
-                                                            AP_TransID = transactionId_,
+                                                            AP_TransID = transactionId,
                                                             Instant = DateTime.Now
                                                         },
                                             // MSSP_Info
@@ -270,25 +262,25 @@ namespace MPKICrypto
                                             // MobileUser
                                             MobileUser = new VELTARA.MSS.MobileUserType
                                                             {
-                                                                MSISDN = phoneNumber
+                                                                MSISDN = phone
                                                             },
                                             // DataToBeSigned
                                             DataToBeSigned = new VELTARA.MSS.DataType
                                                                 {
                                                                     MimeType = "text/plain",
                                                                     Encoding = "UTF-8",
-                                                                    Value = Convert.ToBase64String(messageDataBytes)
+                                                                    Value = Convert.ToBase64String(message)
                                                                 }
                                         };
 
             // DataToBeDisplayed
-            if (messageToBeDisplayed_ != null)
+            if (messageToBeDisplayed != null)
             {
                 mssSignatureReqObj.DataToBeDisplayed = new VELTARA.MSS.DataType
                                                             {
                                                                 MimeType = "text/plain",
                                                                 Encoding = "UTF-8",
-                                                                Value = messageToBeDisplayed_
+                                                                Value = messageToBeDisplayed
                                                             };
             }
             // SignatureProfile
@@ -350,8 +342,6 @@ namespace MPKICrypto
             #region setRequestParameter
             // Same transaction id scheme as the signing methods.
             String transactionId = "PDF-" + Guid.NewGuid().ToString("N");
-            String transactionId_ = transactionId;
-            String phoneNumber = phone;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             ServicePointManager.Expect100Continue = false;
 
@@ -362,7 +352,7 @@ namespace MPKICrypto
             VELTARA.MSS.MessageAbstractTypeAP_Info aPInfoObj = new VELTARA.MSS.MessageAbstractTypeAP_Info();
             aPInfoObj.AP_ID = this.apID;						//받은 아이디
             aPInfoObj.AP_PWD = this.apPwd;				//받은 비밀번호
-            aPInfoObj.AP_TransID = transactionId_;
+            aPInfoObj.AP_TransID = transactionId;
             aPInfoObj.Instant = DateTime.Now;
             mssRegObj.AP_Info = aPInfoObj;
             // MSSP_Info
@@ -373,7 +363,7 @@ namespace MPKICrypto
             mssRegObj.MSSP_Info = mssp_InfoObj;
             // MobileUser
             VELTARA.MSS.MobileUserType mobileUserObj = new VELTARA.MSS.MobileUserType();
-            mobileUserObj.MSISDN = phoneNumber;
+            mobileUserObj.MSISDN = phone;
             mssRegObj.MobileUser = mobileUserObj;
             #endregion
 
@@ -383,7 +373,7 @@ namespace MPKICrypto
                                                                         UseDefaultCredentials = true
                                                                     };
             // The registration call is authenticated with the same client certificate as signing.
-            int index = registrationBinding.ClientCertificates.Add(this.certificate);
+            registrationBinding.ClientCertificates.Add(this.certificate);
 
             VELTARA.MSS.MSS_RegistrationRespType mssRegRespObj = registrationBinding.MSS_Registration(mssRegObj);
             // The status code is parsed but not compared; a non-numeric value throws.

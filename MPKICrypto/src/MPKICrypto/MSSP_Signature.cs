@@ -116,7 +116,7 @@ namespace MPKICrypto
             Sha256Digest digest = new Sha256Digest();
             byte[] hash = new byte[digest.GetDigestSize()];   
             digest.BlockUpdate(documentHash, 0, documentHash.Length);
-            int re = digest.DoFinal(hash, 0);
+            digest.DoFinal(hash, 0);
             int suffixLen = 2;
             int lastPosition = hash.Length - suffixLen;
             // BitConverter uses machine byte order, so on little-endian hardware bytes 0x12, 0x34
@@ -127,8 +127,8 @@ namespace MPKICrypto
 
             // The mask turns the signed short into 0 to 65535, so negative values do not add a
             // minus sign.
-            int intValue = (int)num & 0xffff;
-            int intValue2 = (int)num2 & 0xffff;
+            int intValue = num & 0xffff;
+            int intValue2 = num2 & 0xffff;
 
             string result = intValue.ToString();
             string result2 = intValue2.ToString();
@@ -162,7 +162,7 @@ namespace MPKICrypto
             // message itself.
             digest.BlockUpdate(message, 0, message.Length);
 
-            int amountToWrite = digest.DoFinal(hash, 0);
+            digest.DoFinal(hash, 0);
 
             DigestInfo digestInfo = new DigestInfo(digestAlgorithmIdentifier, hash);
             byte[] derEncoded = digestInfo.GetDerEncoded();

@@ -433,7 +433,7 @@ namespace MPKICrypto
             }
             else
             {
-                r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height*1 - SigMargin);                
+                r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height - SigMargin);                
             }
             
             PdfTemplate n2 = sig.GetLayer(2);
@@ -446,11 +446,9 @@ namespace MPKICrypto
                 iTextSharp.text.Image img = sig.SignatureGraphic;
                 img.ScaleToFit(r2.Width, r2.Height);
                 Paragraph imgParagraph = new Paragraph();
-                float imgX = 0;
                 // The image is lowered by its own scaled height less 15 and then by half the spare
                 // column height, to center it vertically inside r2.
                 float imgY = - img.ScaledHeight+15;
-                float imgLineX = (r2.Width - img.ScaledWidth) / 2;
                 imgY = imgY - ((r2.Height - img.ScaledHeight)/2);
                 if (height > width)
                 {
@@ -465,7 +463,7 @@ namespace MPKICrypto
                     imgParagraph.Add(new Chunk(img, SigMargin, imgY, false));
                 }  
                 ct2.AddElement(imgParagraph);
-                int go = ct2.Go();
+                ct2.Go();
             }
             else if (sig.SignatureRenderingMode == iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
@@ -498,7 +496,7 @@ namespace MPKICrypto
                 // YLine is then used to shift the real column and center the text vertically.
                 ct2.Go(true);
                 ct2.SetSimpleColumn(new Phrase(sig.Layer2Text, sig.Layer2Font), r1.Left, r1.Bottom-ct2.YLine / 2, r1.Right, r1.Top + SigMargin - ct2.YLine / 2, fontSize, Element.ALIGN_LEFT);
-                int go = ct2.Go();
+                ct2.Go();
             }
         }
 
@@ -547,7 +545,7 @@ namespace MPKICrypto
             }
             else
             {
-                r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height * 1 - SigMargin);
+                r1 = new iTextSharp.text.Rectangle(SigMargin, SigMargin, width - SigMargin, height - SigMargin);
             }
 
             PdfTemplate n2 = sig.GetLayer(2);
@@ -560,9 +558,7 @@ namespace MPKICrypto
                 iTextSharp.text.Image img = sig.SignatureGraphic;
                 img.ScaleToFit(r2.Width, r2.Height);
                 Paragraph imgParagraph = new Paragraph();
-                float imgX = 0;
                 float imgY = -img.ScaledHeight + 15;
-                float imgLineX = (r2.Width - img.ScaledWidth) / 2;
                 imgY = imgY - ((r2.Height - img.ScaledHeight) / 2);
                 if (height > width)
                 {
@@ -575,7 +571,7 @@ namespace MPKICrypto
                     imgParagraph.Add(new Chunk(img, SigMargin, imgY, false));
                 }
                 ct2.AddElement(imgParagraph);
-                int go = ct2.Go();
+                ct2.Go();
             }
             else if (sig.SignatureRenderingMode == iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.GRAPHIC)
             {
@@ -608,7 +604,7 @@ namespace MPKICrypto
                 ColumnText ct2= new ColumnText(n2);
                 ct2.RunDirection = PdfWriter.RUN_DIRECTION_NO_BIDI;
                 ct2.SetSimpleColumn(new Phrase(sig.Layer2Text, sig.Layer2Font), r1.Left, r1.Bottom, r1.Right, r1.Top, fontSize, Element.ALIGN_LEFT);
-                int go = ct2.Go();
+                ct2.Go();
             }
 
         }
@@ -1253,7 +1249,6 @@ namespace MPKICrypto
             String hashAlgorithm = signature.GetHashAlgorithm();
             PdfPKCS7 sgn = new PdfPKCS7(null, chain, hashAlgorithm, false);
 
-            IDigest messageDigest = DigestUtilities.GetDigest(hashAlgorithm);
             byte[] buf = DigestAlgorithms.Digest(sap.GetRangeStream(), hashAlgorithm);
 
             byte[] ocsp = null;
@@ -1567,7 +1562,7 @@ namespace MPKICrypto
                         IDigest digester = DigestUtilities.GetDigest(oid);
                         byte[] digest = new byte[digester.GetDigestSize()];
                         digester.BlockUpdate(buf, 0, buf.Length);
-                        int resLength = digester.DoFinal(digest, 0);
+                        digester.DoFinal(digest, 0);
                         // The code is computed over the DER DigestInfo (SHA-256 algorithm id plus
                         // the digest of the signed attributes), so the signer can match it against
                         // the request shown on the device.
@@ -1679,8 +1674,6 @@ namespace MPKICrypto
                 if (b.Size != 4 || gaps[0] != 0)
                     throw new DocumentException("Single exclusion space supported");
                 IRandomAccessSource readerIrasSign = readerSign.SafeFile.CreateSourceView();
-                Stream rg;
-                rg = new RASInputStream(new RandomAccessSourceFactory().CreateRanged(readerIrasSign, gaps));
                 PdfPKCS7 sgn = new PdfPKCS7(null, cbc, DefaultHashAlgorithm, false);
                 IExternalSignature sigSigner = null;
                 if (blnMSSPMode)
