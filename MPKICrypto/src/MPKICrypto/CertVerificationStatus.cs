@@ -1,8 +1,8 @@
 namespace MPKICrypto
 {
     /// <summary>
-    /// Outcome of CertChecker.Check. The numbers are part of the contract: PdfSigner switches on
-    /// them as plain integers, so keep every value as it is.
+    /// Outcome of CertChecker.Check, numbered as the checker's status codes; keep every value as
+    /// it is.
     /// </summary>
     public enum CertVerificationStatus
     {

@@ -885,25 +885,25 @@ namespace MPKICrypto
                 CertChecker checker = new CertChecker(signerCert, DateTime.Now, true, false, null);
                 checker.OnlineCheckingAllowed = blnAllowOnlineCheckingCert;
                 checker.CheckingViaOcsp = blnAllowCheckingCertViaOCSP;
-                int intRet = (int)checker.Check();
+                CertVerificationStatus status = checker.Check();
                 chain = checker.Chain;
-                // Codes 0 and 7 let signing continue. Any code not listed also falls through and
-                // passes.
-                switch (intRet)
+                // Valid and NoCRLCheckOnline let signing continue. Any status not listed also falls
+                // through and passes.
+                switch (status)
                 {
-                    case 0: // Success 
+                    case CertVerificationStatus.Valid: // Success 
                         break;
-                    case 8: throw new CertCheckingException("Certificate không đúng định dạng");
-                    case 1: throw new CertCheckingException("Certificate đã hết hiệu lực sử dụng");
-                    case 2: throw new CertCheckingException("Certificate chưa có hiệu lực sử dụng");
-                    case 6: throw new CertCheckingException("Đường dẫn chứng thực số được ký bởi Certificate không hợp lệ");
-                    case 9: throw new CertCheckingException("Trạng thái chứng thư số được ký không rõ ràng (ban đầu chứng thư số được coi là bị thu hồi theo thiết kế)");
-                    case 3: throw new CertCheckingException("Không tải được CRL cho chứng thư số được kýại");
-                    case 10: throw new CertCheckingException("Trạng thái chứng thư số được ký là không xác định (không phải do cơ chế CRL online, áp dụng cho cơ chế OCSP)");
-                    case 5: throw new CertCheckingException("Chứng thư số chưa có hiệu lực");
-                    case 11: throw new CertCheckingException("CA gốc mặc định hoặc Sub CA làm việc không hợp lệ");
-                    case 4: throw new CertCheckingException("Không tải được CRL để xác định bất kỳ thông tin nào về trạng thái Chứng thư số được ký.");
-                    case 7: // Trusted
+                    case CertVerificationStatus.CheckingFailed: throw new CertCheckingException("Certificate không đúng định dạng");
+                    case CertVerificationStatus.Expired: throw new CertCheckingException("Certificate đã hết hiệu lực sử dụng");
+                    case CertVerificationStatus.NotYetValid: throw new CertCheckingException("Certificate chưa có hiệu lực sử dụng");
+                    case CertVerificationStatus.BadChain: throw new CertCheckingException("Đường dẫn chứng thực số được ký bởi Certificate không hợp lệ");
+                    case CertVerificationStatus.Revoked: throw new CertCheckingException("Trạng thái chứng thư số được ký không rõ ràng (ban đầu chứng thư số được coi là bị thu hồi theo thiết kế)");
+                    case CertVerificationStatus.DownloadError: throw new CertCheckingException("Không tải được CRL cho chứng thư số được kýại");
+                    case CertVerificationStatus.OCSPUnknown: throw new CertCheckingException("Trạng thái chứng thư số được ký là không xác định (không phải do cơ chế CRL online, áp dụng cho cơ chế OCSP)");
+                    case CertVerificationStatus.BadCRL: throw new CertCheckingException("Chứng thư số chưa có hiệu lực");
+                    case CertVerificationStatus.CARevoked: throw new CertCheckingException("CA gốc mặc định hoặc Sub CA làm việc không hợp lệ");
+                    case CertVerificationStatus.BadCRLLinks: throw new CertCheckingException("Không tải được CRL để xác định bất kỳ thông tin nào về trạng thái Chứng thư số được ký.");
+                    case CertVerificationStatus.NoCRLCheckOnline: // Trusted
                         break;
                 }
             }
