@@ -779,7 +779,7 @@ namespace MPKICrypto
         {
             CheckProperties();
             CheckMSSPproperties();
-            CheckSigerCert();
+            CheckSignerCert();
             calcSigApproveLoc();
             SignPDF();                              // Perform hashing and signing process
         }
@@ -788,8 +788,8 @@ namespace MPKICrypto
         {
             CheckProperties();
             CheckMSSPproperties();
-            CheckSigerCert();
-            CalcIntitialLoc();
+            CheckSignerCert();
+            CalcInitialLoc();
             SignPDF();                              // Perform hashing and signing process
         }
 
@@ -877,7 +877,7 @@ namespace MPKICrypto
         }
 
         // check whether the certificate is a valid one should be revoked or expired
-        void CheckSigerCert()
+        void CheckSignerCert()
         {
             // Certificate checks are serialized across all instances with a static lock.
             lock (sync_process)
@@ -976,7 +976,7 @@ namespace MPKICrypto
         /// The box is centered on the right end of the last "*IDGNS*" marker found. intSigWidth / 2
         /// is integer division, so 180 gives 90.
         /// </summary>
-        void CalcIntitialLoc()
+        void CalcInitialLoc()
         {
 
             string str_searchtext = "*IDGNS*";
@@ -1092,7 +1092,7 @@ namespace MPKICrypto
                             sigSigner = new APSignature(strPhone, strMessageToBeDisplayed, signerCert, DefaultHashAlgorithm);
                         }
                         IOcspClient ocspClient = new OcspClientBouncyCastle();
-                        // The full chain from CheckSigerCert is embedded here, so CheckSigerCert
+                        // The full chain from CheckSignerCert is embedded here, so CheckSignerCert
                         // must run before SignPDF or chain is null.
                         SignExternalPdf(sap, sigSigner, chain, null, ocspClient, tsc, 0, CryptoStandard.CMS);                        
                     }
@@ -1460,7 +1460,7 @@ namespace MPKICrypto
             // check the device information and get certificate
             CheckMSSPproperties();
             // check the certificate if valid            
-            CheckSigerCert();
+            CheckSignerCert();
             // locate the position of sig box
             calcSigApproveLoc();
 
@@ -1776,7 +1776,7 @@ namespace MPKICrypto
         {
             CheckProperties();            
             CheckMSSPproperties();
-            CheckSigerCert();
+            CheckSignerCert();
 
             intSigPage = iPage;
             intSigPositionX = llx;
